@@ -330,7 +330,7 @@ namespace mapUpdate
             {
                 List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
                 string valueMapVer = string.Empty;
-                string drive = common.SdDrive;
+                string drive = common.SdDrive.firstDriver;
                 if(common.DriveMapVersion.TryGetValue(drive, out valueMapVer))
                 {
                     var tmp = valueMapVer.Split('@');
@@ -394,6 +394,37 @@ namespace mapUpdate
             finally
             {
                 common.writeLog(common.ErrorLevel.Level3, "地図更新情報取得 END");
+            }
+        }
+
+        //CID取得(Mac)
+        public static bool GetCid(int pDiskNum, ref byte[] pCid)
+        {
+            common.writeLog(common.ErrorLevel.Level3, "CID取得処理　disk:" + pDiskNum);
+            byte[] dCid = new byte[128];
+            uint[] dRet = new uint[1];
+            byte[] dData = new byte[32];
+            if (libRdCIDinfo.ATPSDCid(pDiskNum, dCid, dRet, dData) == 1)
+            {
+                Array.Copy(dCid, pCid, 16);
+                return true;
+            }
+            common.writeLog(common.ErrorLevel.Level3, "CID取得処理　END　: false");
+            return false;
+        }
+
+        //マウントボリューム名取得
+        public static void changeDriveName(string pDeviceName, ref List<string> pVolNames)
+        {
+            Dictionary<string, string> dicInfo = common.getDiskInfo(pDeviceName + "s1");
+            string value;
+            if (dicInfo.TryGetValue("Mount Point", out value) && value != "")
+            {
+                pVolNames.Add(value);
+            }
+            if (dicInfo.TryGetValue("Volume Name", out value) && value != "")
+            {
+                pVolNames.Add(value);
             }
         }
 
@@ -512,7 +543,7 @@ namespace mapUpdate
                 }
             }
 
-            uint ret = RdCIDinfoW.RdCIDinfo(diskNum, dCid, dRet, dData, modeFlg);
+            int ret = libRdCIDinfo.ATPSDCid((int)diskNum, dCid, dRet, dData);
             if (ret == 1 )
             {
                 Array.Copy(dCid, pCid, 16);
@@ -560,6 +591,12 @@ namespace mapUpdate
             {
                 common.writeLog(common.ErrorLevel.Level3, "解凍開始通知 END");
             }
+        }
+
+        //エラー情報を送信
+        public static void ErrorInfo(SdCardDrives sdDrive, string info)
+        {
+            ErrorInfo(sdDrive == null ? null : sdDrive.strCid, info);
         }
 
         //エラー情報を送信

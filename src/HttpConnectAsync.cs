@@ -71,7 +71,7 @@ namespace mapUpdate
             filePath = pSaveFileName;
 
             //最大リトライ回数分実行する
-            for (int i = 0; i <= Properties.Settings.Default.RetryCount; ++i)
+            for (int i = 0; i <= Settings.Default.RetryCount; ++i)
             {
                 try
                 {
@@ -103,16 +103,16 @@ namespace mapUpdate
                     common.Trace = e.StackTrace;
 
                     //Retry回数分未すの場合
-                    if (i < Properties.Settings.Default.RetryCount)
+                    if (i < Settings.Default.RetryCount)
                     {
                         //Retry間隔時間　待ち
                         DateTime dt1 = DateTime.Now;
                         TimeSpan ts = DateTime.Now - dt1;
-                        while (ts.Seconds < Properties.Settings.Default.RetryInterval)
+                        while (ts.Seconds < Settings.Default.RetryInterval)
                         {
                             if (common.flagAppExit)
                             {
-                                i = Properties.Settings.Default.RetryCount;
+                                i = Settings.Default.RetryCount;
                                 break;
                             }
                             Thread.Sleep(500);
@@ -208,7 +208,8 @@ namespace mapUpdate
                 compArgs = new AsyncCompletedEventArgs(ex, false, null);
                 dlCompleted(this, compArgs);
                 
-                st.Close();
+                if (st != null)
+                    st.Close();
                 closeProc();
                 try
                 {

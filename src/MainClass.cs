@@ -272,17 +272,26 @@ namespace mapUpdate
             {
                 common.writeLog(common.ErrorLevel.Level3, "T検証サーバー");
                 common.TMISTAGE = "pp";
-                common.UpdateTmiUrl(common.URL_ADDR_DEV);
+                common.UpdateBravibexUrl(common.URL_ADDR_DEV);
             }
             else if (svNameT.Equals("dev"))
             {
                 common.writeLog(common.ErrorLevel.Level3, "T開発サーバー");
                 common.TMISTAGE = "dev";
-                common.UpdateTmiUrl(common.URL_ADDR_RAD);
+                common.UpdateBravibexUrl(common.URL_ADDR_RAD);
             }
 
-            common.strSDState[(int)common.eSdState.Inserted] = Resources.MsgE999SDStatus1;
-            common.strSDState[(int)common.eSdState.Writable] = Resources.MsgE999SDStatus2;
+            // 接続先サーバーURL設定
+            string svUrl = ConfigurationManager.AppSettings["SvUrl"];
+            if (!String.IsNullOrEmpty(svUrl))
+            {
+                common.writeLog(common.ErrorLevel.Level1, "接続サーバーURL:" + svUrl);
+                common.URL = svUrl;
+                common.UpdateBravibexUrl(svUrl + "/MapManage/");
+            }
+
+            common.strSDState[(int)common.eSdState.PreWrite] = Resources.MsgE999SDStatus1;
+            common.strSDState[(int)common.eSdState.Writing] = Resources.MsgE999SDStatus2;
 
             string retStr = "0";
 

@@ -1,6 +1,5 @@
 using mapUpdate.CustomException;
 using mapUpdate.ErrorInfo;
-using mapUpdate.Properties;
 using mapUpdate.Util;
 using System;
 using System.Collections;
@@ -77,6 +76,8 @@ namespace mapUpdate
         public static readonly string FILE_PATH_MAP_INFO = Path.Combine(Application.StartupPath, "mapInfo.xml");
         public static readonly string FILE_PATH_PROG_MNG = Path.Combine(Application.StartupPath, "progres.csv");
         public const string FILE_NAME_UPDATE_INFO = "updateInfo.csv";
+        // 設定ファイル(user.config)の保存先フォルダ
+        public static readonly string AppconfigPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
         public const string TOOL_NAME = "MapUpdateGlobalAdv";
         public static string STAGE = "prod";
@@ -95,21 +96,21 @@ namespace mapUpdate
         public const string LCF_FILE_BODY = "m7g.lcf";
         public const string VLF_FILE_BODY = "m7g.vlf";
         public const string NOW_FILE_BODY = "baseversion.properties";
-        public const string LCF_FILE_NAME = "MAP\\m7g.lcf";
-        public const string VLF_FILE_NAME = "MAP\\m7g.vlf";
-        public const string NOW_FILE_NAME = "MAP\\map\\baseversion.properties";
+        public const string LCF_FILE_NAME = "MAP/m7g.lcf";
+        public const string VLF_FILE_NAME = "MAP/m7g.vlf";
+        public const string NOW_FILE_NAME = "MAP/map/baseversion.properties";
 
         public const string LCFB_FILE_BODY = "m7gB.lcf";
         public const string LCFC_FILE_BODY = "m7gC.lcf";
         public const string VLFB_FILE_BODY = "m7gB.vlf";
         public const string VLFC_FILE_BODY = "m7gC.vlf";
-        public const string LCFB_FILE_NAME = "MAP\\m7gB.lcf";
-        public const string LCFC_FILE_NAME = "MAP\\m7gC.lcf";
-        public const string VLFB_FILE_NAME = "MAP\\m7gB.vlf";
-        public const string VLFC_FILE_NAME = "MAP\\m7gC.vlf";
+        public const string LCFB_FILE_NAME = "MAP/m7gB.lcf";
+        public const string LCFC_FILE_NAME = "MAP/m7gC.lcf";
+        public const string VLFB_FILE_NAME = "MAP/m7gB.vlf";
+        public const string VLFC_FILE_NAME = "MAP/m7gC.vlf";
         public const string PAR_FILE_BODY = "m7g.par";
         public const string VER_FILE_BODY = "m7g.ver";
-        public const string PAR_FILE_NAME = "MAP\\m7g.par";
+        public const string PAR_FILE_NAME = "MAP/m7g.par";
 
         // 言語コード -> 言語コード
         public const string LANGAGE_DISPLAY_NAME_IND = "Bahasa Indonesia";
@@ -268,9 +269,9 @@ namespace mapUpdate
 
         public static readonly Dictionary<string, byte[]> DicAreabDataDev = new Dictionary<string, byte[]>()
         {
-            { "eu", new byte[48] },
-            { "us", new byte[48] },
-            { "adr", new byte[48] }
+            { "eu", new byte[] { 0xEF, 0x39, 0x7F, 0xFF, 0xC5, 0x05, 0x49, 0x7A, 0xD3, 0xE7, 0x0E, 0x88, 0x13, 0x4F, 0xD0, 0x49, 0x77, 0xDD, 0xAC, 0x3B, 0xDF, 0xC5, 0xDD, 0xBC, 0x58, 0x5D, 0x04, 0x57, 0x04, 0x7F, 0xBD, 0xEB, 0x4A, 0x49, 0x1F, 0x92, 0x5D, 0x2A, 0xA7, 0xE3, 0xE5, 0xD0, 0x1D, 0x1C, 0x1C, 0x36, 0xE8, 0x15 } },
+            { "us", new byte[] { 0xEF, 0x39, 0x7F, 0xFF, 0xC5, 0x05, 0x49, 0x7A, 0xBE, 0x9C, 0xD8, 0x0A, 0xA3, 0xB5, 0xE6, 0x39, 0x62, 0xE1, 0x58, 0x55, 0xC5, 0x15, 0x22, 0x35, 0x89, 0x4C, 0x99, 0xAB, 0xB4, 0xA4, 0x07, 0xBD, 0x0C, 0x42, 0xD4, 0x47, 0xB8, 0x0A, 0x63, 0xB1, 0xAA, 0x2D, 0x58, 0xE4, 0x6B, 0x98, 0x16, 0xCF } },
+            { "adr", new byte[] { 0xEF, 0x39, 0x7F, 0xFF, 0xC5, 0x05, 0x49, 0x7A, 0xE6, 0xF4, 0x1F, 0xBF, 0x01, 0x91, 0x95, 0x95, 0xA5, 0x3F, 0xA8, 0xC6, 0x16, 0x50, 0x70, 0xAF, 0x73, 0xF3, 0x5F, 0x6E, 0xCD, 0x5D, 0x97, 0xF0, 0x88, 0xBD, 0x39, 0xB2, 0x20, 0x8D, 0x7C, 0x55, 0x04, 0xCC, 0xA7, 0x1F, 0x8D, 0xE2, 0xA4, 0x6E } }
         };
 
         public static readonly Dictionary<string, byte[]> DicAreabDataPp = new Dictionary<string, byte[]>()
@@ -287,7 +288,7 @@ namespace mapUpdate
             { "adr", new byte[48] }
         };
 
-        public static readonly byte[] bDataBravibexDev = new byte[48];
+        public static readonly byte[] bDataBravibexDev = new byte[] { 0x46, 0x58, 0xD2, 0x3C, 0x9B, 0xBB, 0x5A, 0xFC, 0x22, 0x90, 0xE0, 0xAA, 0x65, 0x49, 0xD0, 0x89, 0x66, 0xDB, 0xEF, 0xCD, 0xDF, 0xBF, 0x49, 0x2E, 0xC9, 0x77, 0x90, 0x59, 0x64, 0x0A, 0x3C, 0xB0, 0xE1, 0xB5, 0xEB, 0xFF, 0xB7, 0x3D, 0x8A, 0xF2, 0x6A, 0xFF, 0x9E, 0x9B, 0x11, 0xD2, 0xCF, 0xCF };
         public static readonly byte[] bDataBravibexPp = new byte[48];
         public static readonly byte[] bDataBravibexProd = new byte[48];
 
@@ -385,14 +386,14 @@ namespace mapUpdate
         public static eSdState SDState = eSdState.PreInsert;
         public static string Cid = null;
         public static byte[] CidBytes;
-        public static string SdDrive = null;
+        public static SdCardDrives SdDrive = null;
         public static uint SdDriveDiskNum = uint.MaxValue;      //m3nT対応 2025.04.01
         public static string st = "CID_SALT_PLACEHOLDER";
 
         public static bool IsCorruptedCurrentMap = false;
 
         public static string Cid_process;
-        public static string SdDrive_process;
+        public static SdCardDrives SdDrive_process;
 
         public static void StoreProcCID()
         {
@@ -546,9 +547,9 @@ namespace mapUpdate
                     if (i < Settings.Default.RetryCount)
                     {
                         //通信終了
-                        dlg2Buttons dl = new dlg2Buttons(messages.getMsg("E001"), Resources.BtnTxtConnect, Resources.BtnTxtClose, "016");
-                        dl.MsgAlign = ContentAlignment.MiddleLeft;
-                        if (dl.ShowDialog() == DialogResult.No)
+                        dlg2ButtonsController dl = new dlg2ButtonsController(messages.getMsg("E001"), Resources.BtnTxtConnect, Resources.BtnTxtClose, "016");
+                        dl.MsgAlign = AppKit.NSTextAlignment.Left;
+                        if (AppKit.NSApplication.SharedApplication.RunModalForWindow(dl.Window) == dlg2ButtonsController.NO)
                         {
                             Trace = Environment.StackTrace;
                             errMsg = messages.getMsg("E999");
@@ -649,9 +650,9 @@ namespace mapUpdate
                         if (i < Settings.Default.RetryCount)
                         {
                             //通信終了
-                            dlg2Buttons dl = new dlg2Buttons(messages.getMsg("E001"), Resources.BtnTxtConnect, Resources.BtnTxtClose, "016");
-                            dl.MsgAlign = ContentAlignment.MiddleLeft;
-                            if (dl.ShowDialog() == DialogResult.No)
+                            dlg2ButtonsController dl = new dlg2ButtonsController(messages.getMsg("E001"), Resources.BtnTxtConnect, Resources.BtnTxtClose, "016");
+                            dl.MsgAlign = AppKit.NSTextAlignment.Left;
+                            if (AppKit.NSApplication.SharedApplication.RunModalForWindow(dl.Window) == dlg2ButtonsController.NO)
                             {
                                 Trace = Environment.StackTrace;
                                 errMsg = messages.getMsg("E999");
@@ -731,32 +732,32 @@ namespace mapUpdate
         /// <param name="pErrCD"></param>
         public static void serverErrorProc(string pErrCD, string pPgCD, bool isShowMaintenance = false)
         {
-            Form frm = null;
+            AppKit.NSWindowController frm = null;
             if (pErrCD == "E001-002" & isShowMaintenance)
             {
                 writeLog(ErrorLevel.Level3, "サーバメンテナンス中");
                 // frm018を表示するように変更
-                frm = new frm018Maintenance();
+                frm = new frm018MaintenanceController();
             }
             else if (pErrCD == "E001")
             {
                 //サーバ側エラー
-                frm = new dlg1Buttons(messages.getMsg(pErrCD).Replace("%1", pPgCD).Replace("%2", strSDState[(int)SDState]), Resources.BtnTxtClose, "017");
+                frm = new dlg1ButtonsController(messages.getMsg(pErrCD).Replace("%1", pPgCD).Replace("%2", strSDState[(int)SDState]), Resources.BtnTxtClose, "017");
             }
             else if (pErrCD == "E021" || pErrCD == "E022")
             {
                 //地図ファイル　チェックSUM不正
-                frm = new dlg1Buttons(messages.getMsg(pErrCD), Resources.BtnTxtClose, "017");
+                frm = new dlg1ButtonsController(messages.getMsg(pErrCD), Resources.BtnTxtClose, "017");
             }
             else if (pErrCD == "E018" || pErrCD == "E019" || pErrCD == "E024")
             {
                 //更新サーバーからのエラー
-                frm = new dlg1Buttons(messages.getMsg(pErrCD).Replace("%1", ApiResultCode), Resources.BtnTxtClose, "017");
+                frm = new dlg1ButtonsController(messages.getMsg(pErrCD).Replace("%1", ApiResultCode), Resources.BtnTxtClose, "017");
             }
             else if (pErrCD == "E023")
             {
                 //API疎通時のエラー表示
-                frm = new dlg1Buttons(messages.getMsg(pErrCD).Replace("%1", ConnectivityApiInfo), Resources.BtnTxtClose, "017");
+                frm = new dlg1ButtonsController(messages.getMsg(pErrCD).Replace("%1", ConnectivityApiInfo), Resources.BtnTxtClose, "017");
             }
             else
             {
@@ -766,10 +767,11 @@ namespace mapUpdate
                     Trace = Environment.StackTrace;
                 }
                 //ツールエラー
-                frm = new dlg1Buttons(msg_, Resources.BtnTxtClose, "017");
+                frm = new dlg1ButtonsController(msg_, Resources.BtnTxtClose, "017");
             }
 
-            frm.ShowDialog();
+            AppKit.NSApplication.SharedApplication.RunModalForWindow(frm.Window);
+            frm.Close();
             frm.Dispose();
         }
 
@@ -789,7 +791,7 @@ namespace mapUpdate
                 do
                 {
                     tempFileName = Path.GetRandomFileName(); // ファイル操作に使えない文字は返ってこないって書いてあった
-                    path = Path.Combine(SdDrive_process, tempFileName);
+                    path = Path.Combine(SdDrive_process.firstDriver, tempFileName);
                 } while (File.Exists(path)); // 同名ファイルが既にあった場合は取り直し
 
                 new StreamWriter(path, true, Encoding.ASCII).Close(); // 書き込み可なら何かしら書く
@@ -820,8 +822,7 @@ namespace mapUpdate
             bool retValue = false;
             try
             {
-                DriveInfo sdInfo = new DriveInfo(SdDrive_process);
-                retValue = sdInfo.IsReady;
+                retValue = IsTheSDdrive() && Directory.Exists(SdDrive_process.firstDriver);
             }
             catch (System.Exception e)
             {
@@ -1069,14 +1070,14 @@ namespace mapUpdate
         public static string sdInsertCK()
         {
             common.writeLog(common.ErrorLevel.Level3, "SDチェック");
-            List<DriveInfo> removables;
+            List<SdCardDrives> removables;
             byte[] cidByte;
             try
             {
-                removables = GetRemovableDrives2();
+                removables = GetRemovableDrivesMac();
                 CidBytes = new byte[16];
                 cidByte = new byte[16];
-                List<DriveInfo> removeDrives = new List<DriveInfo>();
+                List<SdCardDrives> removeDrives = new List<SdCardDrives>();
 
                 DriveCid.Clear();
                 DriveLcf.Clear();
@@ -1092,30 +1093,30 @@ namespace mapUpdate
                     System.Threading.Thread.Sleep(1000);
                     ///地図取得
                     string mapVersion = null;
-                    string fileMapVersion = removables[iCntDrv].Name + NOW_FILE_NAME;
+                    string fileMapVersion = Path.Combine(removables[iCntDrv].firstDriver, NOW_FILE_NAME);
 
                     common.writeLog(common.ErrorLevel.Level3, "事前取得");
                     List<byte[]> listLcf = null;
-                    int pre_lcf_count = getLcf(removables[iCntDrv].Name, ref listLcf);
+                    int pre_lcf_count = getLcf(removables[iCntDrv].firstDriver, ref listLcf);
                     List<byte[]> listVlf = null;
-                    if (getVlf(removables[iCntDrv].Name, ref listVlf) > 0)
+                    if (getVlf(removables[iCntDrv].firstDriver, ref listVlf) > 0)
                     {
-                        DriveVlf.Add(removables[iCntDrv].Name, listVlf);
+                        DriveVlf.Add(removables[iCntDrv].firstDriver, listVlf);
                     }
                     if (pre_lcf_count > 0)
                     {
-                        DriveLcf.Add(removables[iCntDrv].Name, listLcf);
+                        DriveLcf.Add(removables[iCntDrv].firstDriver, listLcf);
                     }
                     common.writeLog(common.ErrorLevel.Level3, "地図バージョン事前取得");
                     if (File.Exists(fileMapVersion))
                     {
                         mapVersion = common.GetMapVersion(fileMapVersion);
-                        DriveMapVersion.Add(removables[iCntDrv].Name, mapVersion);
+                        DriveMapVersion.Add(removables[iCntDrv].firstDriver, mapVersion);
                     }
 
                     //AppInfoインスタンス取得
                     AppInfo info = AppInfo.GetInstance();
-                    if (Api.GetCid(removables[iCntDrv].Name[0], ref cidByte))
+                    if (Api.GetCid(int.Parse(removables[iCntDrv].deviceName.Substring(4)), ref cidByte))
                     {
                         byte[] tmp8 = new byte[16];
 
@@ -1124,7 +1125,7 @@ namespace mapUpdate
                             tmp8[i] = cidByte[i];
                         }
                         string cidHex = System.Text.Encoding.ASCII.GetString(tmp8);
-                        DriveCid.Add(removables[iCntDrv].Name, cidHex);
+                        DriveCid.Add(removables[iCntDrv].firstDriver, cidHex);
 
                         //地図SDか判定
                         string areaCode = cidHex.Substring(3, 5);
@@ -1155,12 +1156,12 @@ namespace mapUpdate
                                     break;
                             }
                             common.UpdateUrl(STAGE, AREA);
-                            common.writeLog(common.ErrorLevel.Level3, "地図SD　ドライブ: " + removables[iCntDrv].Name + " Area: " + area);
+                            common.writeLog(common.ErrorLevel.Level3, "地図SD　ドライブ: " + removables[iCntDrv].firstDriver + " Area: " + area);
 
                             ///地図取得
                             common.writeLog(common.ErrorLevel.Level3, "再取得");
                             List<byte[]> post_listLcf = null;
-                            int post_lcf_count = getLcf(removables[iCntDrv].Name, ref post_listLcf);
+                            int post_lcf_count = getLcf(removables[iCntDrv].firstDriver, ref post_listLcf);
                             if (post_lcf_count == pre_lcf_count)
                             {
                                 if (pre_lcf_count == 0)
@@ -1169,7 +1170,7 @@ namespace mapUpdate
                                 }
                                 else
                                 {
-                                    var pre_lcf = DriveLcf[removables[iCntDrv].Name];
+                                    var pre_lcf = DriveLcf[removables[iCntDrv].firstDriver];
                                     for (int iLcf = 0; iLcf < pre_lcf.Count; iLcf++)
                                     {
                                         string lcf_pre = BitConverter.ToString(pre_lcf[iLcf]);
@@ -1208,7 +1209,7 @@ namespace mapUpdate
                                 {
                                     mapVersion = common.GetMapVersion(fileMapVersion);
                                 }
-                                if (!DriveMapVersion[removables[iCntDrv].Name].Equals(mapVersion))
+                                if (!DriveMapVersion[removables[iCntDrv].firstDriver].Equals(mapVersion))
                                 {
                                     return "E021";      //挿入SDにある地図ファイルバージョンが変わった。CHK,地図サイズを再計算
                                 }
@@ -1217,7 +1218,7 @@ namespace mapUpdate
                             bool retIsMapSd = true;
                             try
                             {
-                                retIsMapSd = common.isMapSdPartition(removables[iCntDrv].Name.Substring(0, 2), areaCode);
+                                retIsMapSd = (removables[iCntDrv].driveNames.Count == 1);
                             }
                             catch (Exception e)
                             {
@@ -1251,7 +1252,7 @@ namespace mapUpdate
                 }
 
                 //地図SDでないドライブを削除
-                foreach (DriveInfo removeDrv in removeDrives)
+                foreach (SdCardDrives removeDrv in removeDrives)
                 {
                     removables.Remove(removeDrv);
                 }
@@ -1267,14 +1268,16 @@ namespace mapUpdate
                     common.writeLog(common.ErrorLevel.Level3, "cidByte=" + common.Cid);
 
                     //sdDrive
-                    SdDrive = removables[0].Name;
-                    common.writeLog(ErrorLevel.Level3, "sdDrive=" + removables[0].Name);
+                    SdDrive = removables[0];
+                    SdDrive.strCid = Cid;
+                    SdDrive.cid = CidBytes;
+                    common.writeLog(ErrorLevel.Level3, "sdDrive=" + removables[0].firstDriver);
 
                     return "0";
                 }
                 else
                 {
-                    SdDrive = "";
+                    SdDrive = new SdCardDrives { firstDriver = "", driveNames = new List<string>() };
                     SDState = eSdState.PreInsert;
                     common.writeLog(common.ErrorLevel.Level3, "SD状態変更:挿入前");
                     Pid = "";
@@ -1370,12 +1373,12 @@ namespace mapUpdate
         {
             string retValue = sdInsertCK();
             writeLog(ErrorLevel.Level3, "SDチェック結果:" + retValue);
-            if (GetRemovableDrives2().Count > 0 && retValue == "E002")
+            if (AppKit.NSWorkspace.SharedWorkspace.MountedRemovableMedia.Length > 0 && retValue == "E002")
             {
                 //挿入チェック
                 errMsg = messages.getMsg(retValue);
-                dlg1Buttons dl_ = new dlg1Buttons(errMsg, "017");
-                dl_.ShowDialog();
+                dlg1ButtonsController dl_ = new dlg1ButtonsController(errMsg, "017");
+                AppKit.NSApplication.SharedApplication.RunModalForWindow(dl_.Window);
                 dl_.Dispose();
             }
             else if (retValue != "0")
@@ -1397,8 +1400,8 @@ namespace mapUpdate
                         msg_ = messages.getMsg(retValue);
                     }
 
-                    dlg1Buttons dl_ = new dlg1Buttons(msg_, "017");
-                    dl_.ShowDialog();
+                    dlg1ButtonsController dl_ = new dlg1ButtonsController(msg_, "017");
+                    AppKit.NSApplication.SharedApplication.RunModalForWindow(dl_.Window);
                     dl_.Dispose();
                 }
             }
@@ -1437,8 +1440,8 @@ namespace mapUpdate
                 common.Trace = e.StackTrace;
                 writeLog(common.ErrorLevel.Level1, e.Message);
                 writeLog(common.ErrorLevel.Level1, e.StackTrace);
-                dlg1Buttons dl = new dlg1Buttons(messages.getMsg("E999").Replace("%1", "007").Replace("%2", strSDState[(int)SDState]), "017");
-                dl.ShowDialog();
+                dlg1ButtonsController dl = new dlg1ButtonsController(messages.getMsg("E999").Replace("%1", "007").Replace("%2", strSDState[(int)SDState]), "017");
+                AppKit.NSApplication.SharedApplication.RunModalForWindow(dl.Window);
                 dl.Close();
 
                 AppInfo info = AppInfo.GetInstance();
@@ -1461,7 +1464,7 @@ namespace mapUpdate
             common.writeLog(ErrorLevel.Level3, "コピーガードファイル書き込み7G");
             try
             {
-                vlfPath = Path.Combine(SdDrive, VLF_FILE_NAME);
+                vlfPath = Path.Combine(SdDrive.firstDriver, VLF_FILE_NAME);
 
                 vlfb = Vlf;
 
@@ -1499,7 +1502,7 @@ namespace mapUpdate
                 common.writeLog(ErrorLevel.Level1, e.Message);
                 common.writeLog(ErrorLevel.Level1, e.StackTrace);
                 Trace = e.StackTrace;
-                if (!Directory.Exists(SdDrive))
+                if (!Directory.Exists(SdDrive.firstDriver))
                 {
                     return "E008";		//地図書込不可
                 }
@@ -2660,7 +2663,7 @@ assign
             byte[] fileByte = null;
             try
             {
-                filePath = Path.Combine(SdDrive, PAR_FILE_NAME);
+                filePath = Path.Combine(SdDrive.firstDriver, PAR_FILE_NAME);
                 if (File.Exists(filePath))
                 {
                     common.writeLog(ErrorLevel.Level3, "既にPARファイル存在:" + filePath);
@@ -2702,11 +2705,7 @@ assign
             bool retValue = false;
             try
             {
-                DriveInfo sdInfo = new DriveInfo(SdDrive_process);
-                if (sdInfo.DriveType == DriveType.Removable)
-                {
-                    retValue = true;
-                }
+                retValue = ((IList<string>)AppKit.NSWorkspace.SharedWorkspace.MountedRemovableMedia).Contains(SdDrive_process.firstDriver);
             }
             catch (System.Exception e)
             {
@@ -2716,6 +2715,132 @@ assign
             }
 
             return retValue;
+        }
+
+        /// <summary>
+        /// 同じSDカードが挿入されたままか？
+        /// </summary>
+        /// <param name="pBeforeSdDrive">前回のSDカード</param>
+        /// <returns></returns>
+        public static bool chkSdDrive(SdCardDrives pBeforeSdDrive)
+        {
+            if (pBeforeSdDrive == null || SdDrive == null)
+            {
+                return false;
+            }
+            return pBeforeSdDrive.strCid == SdDrive.strCid && pBeforeSdDrive.firstDriver == SdDrive.firstDriver;
+        }
+
+        /// <summary>
+        /// 処理中のSDカードが挿入されているか？
+        /// </summary>
+        /// <returns></returns>
+        public static bool chkSame()
+        {
+            try
+            {
+                byte[] cidByte = new byte[16];
+                if (SdDrive_process == null || !IsTheSDdrive()
+                    || !Api.GetCid(int.Parse(SdDrive_process.deviceName.Substring(4)), ref cidByte))
+                {
+                    return false;
+                }
+                return BitConverter.ToString(cidByte).Replace("-", "").Equals(SdDrive_process.strCid);
+            }
+            catch (Exception e)
+            {
+                common.writeLog(ErrorLevel.Level1, e.Message);
+                common.writeLog(ErrorLevel.Level1, e.StackTrace);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// SDフォーマット(Mac)
+        /// </summary>
+        /// <param name="pPartition">パーティション(diskNsM)</param>
+        /// <returns></returns>
+        public static bool foramtDrive(string pPartition)
+        {
+            int status = -1;
+            string volName;
+            getDiskInfo(pPartition).TryGetValue("Volume Name", out volName);
+            common.writeLog(ErrorLevel.Level3, "フォーマット:" + pPartition + " " + volName);
+            execDiskutil("eraseVolume MS-DOS \"" + volName + "\" " + pPartition, ref status);
+            return status == 0;
+        }
+
+        /// <summary>
+        /// diskutil コマンド実行
+        /// </summary>
+        public static string execDiskutil(string pArgs, ref int pStatus)
+        {
+            Foundation.NSPipe pipeOut = new Foundation.NSPipe();
+            Foundation.NSTask ntask = new Foundation.NSTask();
+            ntask.LaunchPath = "/bin/sh";
+            ntask.Arguments = new string[] { "-c", "diskutil " + pArgs };
+            ntask.StandardOutput = pipeOut;
+            ntask.Launch();
+            Foundation.NSData data = pipeOut.ReadHandle.ReadDataToEndOfFile();
+            ntask.WaitUntilExit();
+            pStatus = ntask.TerminationStatus;
+            string result = (new Foundation.NSString(data, Foundation.NSStringEncoding.UTF8)).ToString();
+            ntask.Dispose();
+            pipeOut.Dispose();
+            return result;
+        }
+
+        /// <summary>
+        /// diskutil info の項目取得
+        /// </summary>
+        public static Dictionary<string, string> getDiskInfo(string pTarget)
+        {
+            Dictionary<string, string> dicInfo = new Dictionary<string, string>();
+            int status = 0;
+            foreach (string line in execDiskutil("info \"" + pTarget + "\"", ref status).Split('\n'))
+            {
+                int idx = line.IndexOf(':');
+                if (idx > 0)
+                {
+                    dicInfo[line.Substring(0, idx).Trim()] = line.Substring(idx + 1).Trim();
+                }
+            }
+            return dicInfo;
+        }
+
+        /// <summary>
+        /// 取り外し可能ディスク取得(Mac)
+        /// </summary>
+        /// <returns>ディスク毎のマウントボリューム</returns>
+        public static List<SdCardDrives> GetRemovableDrivesMac()
+        {
+            List<SdCardDrives> rtValue = new List<SdCardDrives>();
+            foreach (string volume in AppKit.NSWorkspace.SharedWorkspace.MountedRemovableMedia)
+            {
+                string disk;
+                if (!getDiskInfo(volume).TryGetValue("Part of Whole", out disk))
+                {
+                    continue;
+                }
+                SdCardDrives sd = rtValue.Find(x => x.deviceName == disk);
+                if (sd == null)
+                {
+                    // サイズチェック（下限：7.5GB以上、上限：37GB以下）
+                    string size;
+                    getDiskInfo(disk).TryGetValue("Disk Size", out size);
+                    System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(size ?? "", @"\((\d+) Bytes\)");
+                    long diskSize = m.Success ? long.Parse(m.Groups[1].Value) : 0;
+                    if (diskSize < MAP_DRIVE_SIZE_MIN || diskSize > MAP_DRIVE_SIZE_MAX)
+                    {
+                        common.writeLog(ErrorLevel.Level3, string.Format("物理ドライブ {0} のサイズが範囲外: {1} bytes", disk, diskSize));
+                        continue;
+                    }
+                    sd = new SdCardDrives { deviceName = disk, firstDriver = volume, driveNames = new List<string>() };
+                    rtValue.Add(sd);
+                }
+                sd.driveNames.Add(volume);
+            }
+            return rtValue;
         }
     }
 }

@@ -47,11 +47,11 @@ namespace mapUpdate
 			this.lblMsg.StringValue = messages.getMsg("I005");
 
 			 this.Window.Title = "MapUpdateGlobalAdv(v" + common.CURRENT_VERSION + ") 019";
-			 this.btnNo.Title = Properties.Resources.dlgResbtnNo;
-            this.btnYes.Title = Properties.Resources.dlgResbtnYes;
+			 this.btnNo.Title = Resources.dlgResbtnNo;
+            this.btnYes.Title = Resources.dlgResbtnYes;
             if(NSProcessInfo.ProcessInfo.OperatingSystemVersion.Major > 24)
             {
-                this.btnNo.Title = Properties.Resources.dlgResbtnNo.Trim();
+                this.btnNo.Title = Resources.dlgResbtnNo.Trim();
             }
 		}
 

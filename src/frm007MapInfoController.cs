@@ -2632,12 +2632,13 @@ namespace mapUpdate
             float tmp = 0;
             if (!ckFreeSpace(this.txtTmpFilePath.StringValue, ref tmp, false, true))
             {
+                parentAppDelegate.MainMenuVisible(true);
                 return;
             }
 
          // 次回表示用に値を退避する。
-            mapUpdate.Properties.Settings.Default.TempFolder = this.txtTmpFilePath.StringValue;
-            mapUpdate.Properties.Settings.Default.Save();
+            mapUpdate.Settings.Default.TempFolder = this.txtTmpFilePath.StringValue;
+            mapUpdate.Settings.Default.Save();
             string nowTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             string bkupName = common.UpdateInfo.currentMapVersion + "_" + nowTime;
             string bkupPath = Path.Combine( getTempBkupCidDir(this.txtTmpFilePath.StringValue), bkupName);

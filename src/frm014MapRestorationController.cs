@@ -4,7 +4,7 @@ using System.IO;
 namespace mapUpdate
 {
     using ErrorInfo;
-    using macApi;
+    using static mapUpdate.macApi;
     using Util;
     using Foundation;
     using System.Collections.Generic;

@@ -45,7 +45,7 @@ namespace mapUpdate
 			this.btnLabel.AttributedTitle = attrStr;
 
 			//ボタン名称
-			this.btnEnd.Title = Properties.Resources.frm001btnEnd;
+			this.btnEnd.Title = Resources.frm001btnEnd;
 		}
 
 		public new frm018Maintenance Window

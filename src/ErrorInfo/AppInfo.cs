@@ -32,6 +32,7 @@ namespace mapUpdate.ErrorInfo
         private DriveInfo[] startDriveInfo;
         private DriveInfo[] currentDriveInfo;
         private string culture;
+        private string tempPath;
         private Queue<string> logfile;
 
         public static string Delimiter = "\t";
@@ -49,6 +50,10 @@ namespace mapUpdate.ErrorInfo
         //非Publicの空コンストラクタ
         private AppInfo() {
             //nop
+        }
+
+        public void SetTempPath(String tempPath) {
+            this.tempPath = tempPath;
         }
 
         public void SetAddInfo(String addInfo) {
@@ -161,10 +166,11 @@ namespace mapUpdate.ErrorInfo
                 stb.Append(e.StackTrace);
             }
 
-            stb.Append("SD:").Append(common.SdDrive).Append(Newline);
+            stb.Append("Temp:").Append(this.tempPath).Append(Newline);
+            stb.Append("SD:").Append(common.SdDrive?.firstDriver).Append(Newline);
             DriveInfo sdinfo = null;
             try {
-                sdinfo = new DriveInfo(common.SdDrive);
+                sdinfo = new DriveInfo(common.SdDrive.firstDriver);
                 if (sdinfo == null) {
                     stb.Append("SD DriveInfo:").Append("SD is not Found.")
                           .Append(Newline);
@@ -187,7 +193,7 @@ namespace mapUpdate.ErrorInfo
                       .Append(Newline);
                 }
             } catch (Exception) {
-                stb.Append("SD DriveInfo取得エラー[" + common.SdDrive +"]")
+                stb.Append("SD DriveInfo取得エラー[" + common.SdDrive?.firstDriver +"]")
                       .Append(Newline);
             }
 
@@ -208,7 +214,7 @@ namespace mapUpdate.ErrorInfo
                 }
             }
             stb.Append("---End---").Append(Newline);
-            mapUpdate.Util.common.writeLog(common.ErrorLevel.Level3, "-----------ここまでのログメッセージ送信済み-----------");
+            common.writeLog(common.ErrorLevel.Level3, "-----------ここまでのログメッセージ送信済み-----------");
             this.addInfo = string.Empty;
             this.stackTrace = string.Empty;
             return stb.ToString();
