@@ -11,7 +11,7 @@ using Foundation;
 
 namespace AppKit
 {
-    public enum NSCellStateValue { Mixed = -1, Off = 0, On = 1 }
+    public enum NSCellStateValue { Off = 0, On = 1 }
     public enum NSTextAlignment { Left = 0 }
     public enum NSLineBreakMode { ByWordWrapping = 0 }
 
@@ -247,6 +247,8 @@ namespace AppKit
                     {
                         if (Directory.Exists("/proc/" + pid))
                             apps.Add(new NSRunningApplication { BundleIdentifier = File.ReadAllText(f), ProcessIdentifier = pid });
+                        else
+                            File.Delete(f);
                     }
                     catch (IOException) { }   // 読む間に終了した
                 }

@@ -36,8 +36,6 @@ namespace Foundation
 
     public class NSObject : IDisposable
     {
-        public NSObject() { }
-        public NSObject(IntPtr handle) { }
         public NSObject Self => this;
         public virtual void AwakeFromNib() { }
         public void InvokeOnMainThread(Action action) => NSApplication.Invoke(action);
@@ -69,8 +67,7 @@ namespace Foundation
 
     public class NSMutableDictionary : NSDictionary
     {
-        readonly Dictionary<string, NSObject> d = new Dictionary<string, NSObject>();
-        public void SetValueForKey(NSObject value, NSString key) => d[key] = value;
+        public void SetValueForKey(NSObject value, NSString key) { }
     }
 
     public class NSAttributedString : NSObject
@@ -88,8 +85,7 @@ namespace Foundation
 
     public struct NSRange
     {
-        public nint Location, Length;
-        public NSRange(nint start, nint len) { Location = start; Length = len; }
+        public NSRange(nint start, nint len) { }
     }
 
     public class NSUrl : NSObject
@@ -210,7 +206,7 @@ namespace Foundation
         }
     }
 
-    public enum NSCalendarType { Gregorian, Buddhist }
+    public enum NSCalendarType { Buddhist }
 
     public class NSCalendar : NSObject
     {

@@ -172,6 +172,7 @@ namespace AppKit
 
         static void Input(string line)
         {
+            Show();   // 利用者は今の画面を見てから操作する
             if (panelOpen) { panelOpen = false; panelAnswer = line; return; }
             NSObject ctl = ControllerOf(Front);
             bool done;
