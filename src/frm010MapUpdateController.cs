@@ -17,9 +17,7 @@ namespace mapUpdate
     public partial class frm010MapUpdateController : NSViewController
     {
         #region フィールド
-        /// <summary>
-        /// 工程
-        /// </summary>
+        // 工程
         private enum Step
         {
             Backup = 0,     // バックアップ
@@ -35,12 +33,6 @@ namespace mapUpdate
         private bool firstView = true;                      // 初回表示
         private NSOperationQueue _queue = null;             // スレッドのオペレーションキュー
 
-        private CoreGraphics.CGSize _viewSize;
-        public CoreGraphics.CGSize viewSize
-        {
-            get { return _viewSize; }
-        }
-
         // 中止制御
         private readonly object lockCancel = new object();
         private volatile Step step = Step.Backup;           // 実行中の工程
@@ -53,6 +45,7 @@ namespace mapUpdate
         private string extractDir = string.Empty;           // 解凍先
         private readonly List<string> parts = new List<string>();   // 分割ファイル(順番)
         private long copyingSize = 0;                       // 書込み中ファイルサイズ(容量不足判定用)
+        private bool bkupCompleted = false;                 // バックアップ完了(登録済み)
         private Action nextScreen = null;                   // 終了後の遷移先(null:画面007)
 
         // 工程ごとの表示部品
@@ -75,12 +68,7 @@ namespace mapUpdate
         {
         }
 
-        /// <summary>
-        /// コンストラクタ
-        /// </summary>
-        /// <param name="prev">前画面(007)</param>
-        /// <param name="dateTime">実行日時(バックアップ名の日時)</param>
-        /// <param name="isBkupOnly">true:バックアップのみ</param>
+        // コンストラクタ (prev:画面007 dateTime:実行日時 isBkupOnly:true=バックアップのみ)
         public frm010MapUpdateController(frm007MapInfoController prev, string dateTime, bool isBkupOnly) : this()
         {
             common.writeLog(common.ErrorLevel.Level3, "Constructor frm010 dateTime:" + dateTime + ", isBkupOnly:" + isBkupOnly);
@@ -91,29 +79,22 @@ namespace mapUpdate
         #endregion
 
         #region イベント
-        /// <summary>
-        /// Nibからロードされた後の初期化処理
-        /// </summary>
+        // Nibからロードされた後の初期化処理
         public override void AwakeFromNib()
         {
             base.AwakeFromNib();
-            _viewSize = this.View.Frame.Size;
             common.writeLog(common.ErrorLevel.Level3, "画面010(地図更新画面)作成");
             NSApplication.SharedApplication.Windows[AppDelegate.windowsCount].Title = "MapUpdateGlobalAdv(v" + common.CURRENT_VERSION + ") 010";
         }
 
-        /// <summary>
-        /// 画面初期化処理
-        /// </summary>
+        // 画面初期化処理
         public override void ViewDidLoad()
         {
             base.ViewDidLoad();
             this.init();
         }
 
-        /// <summary>
-        /// 画面表示時処理
-        /// </summary>
+        // 画面表示時処理
         public override void ViewDidAppear()
         {
             base.ViewDidAppear();
@@ -125,9 +106,7 @@ namespace mapUpdate
             }
         }
 
-        /// <summary>
-        /// 中止ボタン押下処理
-        /// </summary>
+        // 中止ボタン押下処理
         partial void btnCancelClick(NSObject sender)
         {
             common.writeLog(common.ErrorLevel.Level3, "中止ボタン押下 工程:" + step);
@@ -156,9 +135,7 @@ namespace mapUpdate
         #endregion
 
         #region 画面表示
-        /// <summary>
-        /// 画面スタート・初期化
-        /// </summary>
+        // 画面スタート・初期化
         private void init()
         {
             lblStep = new[] { lblBackup, lblDownload, lblExtract, lblUpdate, lblVerify };
@@ -181,9 +158,7 @@ namespace mapUpdate
             btnCancel.Title = Resources.frm010btnCancel;
         }
 
-        /// <summary>
-        /// プログレスバー初期表示
-        /// </summary>
+        // プログレスバー初期表示
         private void initProgress(Step s, double pMaxValue)
         {
             int i = (int)s;
@@ -196,9 +171,7 @@ namespace mapUpdate
             lblStepComp[i].Hidden = true;
         }
 
-        /// <summary>
-        /// プログレスバー進捗反映(最大値で完了表示)
-        /// </summary>
+        // プログレスバー進捗反映(最大値で完了表示)
         private void setProgressValue(Step s, double pValue)
         {
             int i = (int)s;
@@ -213,9 +186,7 @@ namespace mapUpdate
             }
         }
 
-        /// <summary>
-        /// 進捗表示(スレッドから。value=0で初期表示)
-        /// </summary>
+        // 進捗表示(スレッドから。value=0で初期表示)
         private void showProgress(Step s, int value, int max)
         {
             this.BeginInvokeOnMainThread(() =>
@@ -228,9 +199,7 @@ namespace mapUpdate
             });
         }
 
-        /// <summary>
-        /// ダイアログ表示(メインスレッドで同期実行)
-        /// </summary>
+        // ダイアログ表示(メインスレッドで同期実行)
         private nint runDlg(Func<NSWindowController> create)
         {
             nint ret = 0;
@@ -244,9 +213,7 @@ namespace mapUpdate
             return ret;
         }
 
-        /// <summary>
-        /// エラー・メッセージダイアログ表示
-        /// </summary>
+        // エラー・メッセージダイアログ表示
         private void showErrDlg(string pErrCD, string p1 = "")
         {
             string strMsg;
@@ -261,9 +228,7 @@ namespace mapUpdate
             runDlg(() => new dlg1ButtonsController(strMsg, "017"));
         }
 
-        /// <summary>
-        /// 画面007に戻る(SDカードを再読込させる)
-        /// </summary>
+        // 画面007に戻る(SDカードを再読込させる)
         private void screenBack()
         {
             try
@@ -286,9 +251,7 @@ namespace mapUpdate
             }
         }
 
-        /// <summary>
-        /// バックアップから復元(画面014)に遷移
-        /// </summary>
+        // バックアップから復元(画面014)に遷移
         private void screenRestore(BkupInfo bkup)
         {
             try
@@ -311,9 +274,7 @@ namespace mapUpdate
         #endregion
 
         #region スレッド
-        /// <summary>
-        /// 地図更新スレッドの開始
-        /// </summary>
+        // 地図更新スレッドの開始
         private void mainProc()
         {
             common.writeLog(common.ErrorLevel.Level3, "frm010 mainProc start");
@@ -332,9 +293,7 @@ namespace mapUpdate
             _queue.AddOperation(blockOperation);
         }
 
-        /// <summary>
-        /// 地図更新スレッド
-        /// </summary>
+        // 地図更新スレッド
         private void threadMapUpdate()
         {
             common.writeLog(common.ErrorLevel.Level3, "地図更新スレッド 開始");
@@ -351,9 +310,7 @@ namespace mapUpdate
             common.writeLog(common.ErrorLevel.Level3, "地図更新スレッド 終了");
         }
 
-        /// <summary>
-        /// 地図更新処理(進捗ファイルの状態から再開)
-        /// </summary>
+        // 地図更新処理(進捗ファイルの状態から再開)
         private void mapUpdateProc()
         {
             UpdateInfo info = common.UpdateInfo;
@@ -415,9 +372,7 @@ namespace mapUpdate
         #endregion
 
         #region 工程
-        /// <summary>
-        /// 1.バックアップ (SDカード全体を相対パスのままコピー)
-        /// </summary>
+        // 1.バックアップ (SDカード全体を相対パスのままコピー)
         private bool backupProc()
         {
             if (!nextStep(Step.Backup)) return false;
@@ -458,6 +413,7 @@ namespace mapUpdate
             bool isNew = bkups.Get(name) == null;
             bkups.Add(name, dst, common.CidHash);
             bkups.Write();
+            bkupCompleted = true;
             if (isNew)
             {
                 this.InvokeOnMainThread(() => frmPrev.AddBkupMenu(name));
@@ -466,9 +422,7 @@ namespace mapUpdate
             return true;
         }
 
-        /// <summary>
-        /// 2.ダウンロード (地図情報XMLの分割ファイル。MD5一致のダウンロード済みファイルは再利用)
-        /// </summary>
+        // 2.ダウンロード (地図情報XMLの分割ファイル。MD5一致のダウンロード済みファイルは再利用)
         private bool downloadProc()
         {
             if (!nextStep(Step.Download)) return false;
@@ -526,10 +480,7 @@ namespace mapUpdate
             return true;
         }
 
-        /// <summary>
-        /// 分割ファイル1つのダウンロード
-        /// </summary>
-        /// <returns>0:成功 E001:通信エラー E005:書込みエラー CANCEL:中止</returns>
+        // 分割ファイル1つのダウンロード (0:成功 E001:通信エラー E005:書込みエラー CANCEL:中止)
         private string downloadFile(string url, string file)
         {
             bool done = false;
@@ -556,9 +507,7 @@ namespace mapUpdate
             return err == null ? "0" : "E005";
         }
 
-        /// <summary>
-        /// 3.解凍 (分割ファイルを結合してzipを展開)
-        /// </summary>
+        // 3.解凍 (分割ファイルを結合してzipを展開)
         private bool extractProc()
         {
             if (!nextStep(Step.Extract)) return false;
@@ -612,9 +561,7 @@ namespace mapUpdate
             return true;
         }
 
-        /// <summary>
-        /// 4.SD書込み (旧地図削除 → 解凍データコピー → コピーガード・PAR書込み)
-        /// </summary>
+        // 4.SD書込み (旧地図削除 → 解凍データコピー → コピーガード・PAR書込み)
         private bool writeProc()
         {
             if (!nextStep(Step.Update)) return false;
@@ -678,9 +625,7 @@ namespace mapUpdate
             return true;
         }
 
-        /// <summary>
-        /// 旧地図データ削除 (frm014同様、更新データのフォルダ単位。カード固有ファイルは残す)
-        /// </summary>
+        // 旧地図データ削除 (frm014同様、更新データのフォルダ単位。カード固有ファイルは残す)
         private void deleteSDData(string card)
         {
             common.writeLog(common.ErrorLevel.Level3, "SDデータ削除");
@@ -714,9 +659,7 @@ namespace mapUpdate
             common.writeLog(common.ErrorLevel.Level3, "SDデータ削除 END");
         }
 
-        /// <summary>
-        /// 5.検証 (地図情報XMLの全ファイルをMD5で確認)
-        /// </summary>
+        // 5.検証 (地図情報XMLの全ファイルをMD5で確認)
         private bool verifyProc()
         {
             progFile.UpdateState(cid, progFile.STATE_VERIFY, tempRoot);
@@ -737,10 +680,7 @@ namespace mapUpdate
             return true;
         }
 
-        /// <summary>
-        /// 検証NG時の確認 (I003:再更新/復元/中止、バックアップが無い場合 I003_2)
-        /// </summary>
-        /// <returns>true:再更新</returns>
+        // 検証NG時の確認 (I003:再更新/復元/中止、バックアップが無い場合 I003_2)。true:再更新
         private bool askUpdateAgain()
         {
             common.IsCorruptedCurrentMap = true;
@@ -763,9 +703,7 @@ namespace mapUpdate
             return ret == dlg2ButtonsController.YES;
         }
 
-        /// <summary>
-        /// 6.終了処理
-        /// </summary>
+        // 6.終了処理
         private void finishProc()
         {
             progFile.deleteState(cid);
@@ -792,9 +730,7 @@ namespace mapUpdate
             showErrDlg("I002");
         }
 
-        /// <summary>
-        /// 中止確定時の処理 (W003:次回用にデータを残すか)
-        /// </summary>
+        // 中止確定時の処理 (W003:次回用にデータを残すか)
         private void cancelProc()
         {
             if (!canceled) return;
@@ -805,7 +741,7 @@ namespace mapUpdate
                 // 進捗ファイル・ダウンロード済みデータを残す
                 return;
             }
-            if (step == Step.Backup)
+            if (step == Step.Backup && !bkupCompleted)
             {
                 deleteDir(common.UpdateInfo.execBackUpPath);
             }
@@ -818,10 +754,7 @@ namespace mapUpdate
         #endregion
 
         #region 共通
-        /// <summary>
-        /// 工程切替(中止確認中は回答を待つ)
-        /// </summary>
-        /// <returns>false:中止</returns>
+        // 工程切替(中止確認中は回答を待つ)。false:中止
         private bool nextStep(Step s)
         {
             while (true)
@@ -839,9 +772,7 @@ namespace mapUpdate
             }
         }
 
-        /// <summary>
-        /// 中止確認(確認中は回答を待つ)
-        /// </summary>
+        // 中止確認(確認中は回答を待つ)
         private bool isCanceled()
         {
             while (askingCancel)
@@ -851,9 +782,7 @@ namespace mapUpdate
             return canceled;
         }
 
-        /// <summary>
-        /// ファイルコピー(3回まで、バイナリ比較で確認)
-        /// </summary>
+        // ファイルコピー(3回まで、バイナリ比較で確認)
         private static bool copyFile(string src, string dst)
         {
             for (int cnt = 1; cnt <= 3; cnt++)
@@ -868,9 +797,7 @@ namespace mapUpdate
             return false;
         }
 
-        /// <summary>
-        /// MD5がいずれかと一致するか(大文字小文字無視)
-        /// </summary>
+        // MD5がいずれかと一致するか(大文字小文字無視)
         private static bool md5Match(string file, IEnumerable<string> sums)
         {
             string md5 = File.Exists(file) ? FileUtil.GetFileMD5HashFast(file) : null;
@@ -897,9 +824,7 @@ namespace mapUpdate
             }
         }
 
-        /// <summary>
-        /// SDチェック(メインスレッドで実行)
-        /// </summary>
+        // SDチェック(メインスレッドで実行)
         private bool sdCheck(Func<bool> check)
         {
             bool ret = false;
@@ -907,9 +832,7 @@ namespace mapUpdate
             return ret;
         }
 
-        /// <summary>
-        /// 例外からエラーコードを決めて通知
-        /// </summary>
+        // 例外からエラーコードを決めて通知
         private bool error(Exception e, string ioCode)
         {
             common.Trace = e.StackTrace;
@@ -930,9 +853,7 @@ namespace mapUpdate
             return error(code, e.Message);
         }
 
-        /// <summary>
-        /// エラー通知(サーバ送信・ダイアログ表示)
-        /// </summary>
+        // エラー通知(サーバ送信・ダイアログ表示)
         private bool error(string code, string p1 = "")
         {
             sendErrorInfo();
@@ -940,9 +861,7 @@ namespace mapUpdate
             return false;
         }
 
-        /// <summary>
-        /// サーバ側エラー表示
-        /// </summary>
+        // サーバ側エラー表示
         private bool serverError(string errCd)
         {
             this.InvokeOnMainThread(() => common.serverErrorProc(errCd, "010"));

@@ -648,10 +648,11 @@ namespace mapUpdate
                         if (common.binaryCompare(willDeleteFilesArray[i], targetDriver))
                         {
                             common.writeLog(common.ErrorLevel.Level3, "整合性OK");
-                            //データ復元プログレスバー
+                            //データ復元プログレスバー (確認の1 + 復元済み件数。i はメインスレッドでの実行時には進んでいるため値を退避)
+                            int progress = i + 2;
                             this.BeginInvokeOnMainThread(() =>
                             {
-                                this.setRestorationProgressValue(i + 1);
+                                this.setRestorationProgressValue(progress);
                             });
                             break;
                         }

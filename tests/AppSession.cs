@@ -72,10 +72,18 @@ namespace mapUpdate.Tests
         /// <summary>ランチャーからアプリを起動する</summary>
         public void Start(params string[] args)
         {
+            app = Launch(args);
+            app.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) { output.Append(e.Data).Append('\n'); Monitor.PulseAll(output); } };
+            app.BeginOutputReadLine();
+        }
+
+        /// <summary>同じ環境でもう1つ起動する(多重起動)</summary>
+        public Process Launch(params string[] args)
+        {
             string launcher = Path.Combine(Bundle, "Contents", "MacOS", "MapUpdateGlobalAdv");
             var a = new StringBuilder();
             foreach (string s in args) a.Append(' ').Append(Q(s));
-            app = Run(launcher, a.ToString(), p =>
+            return Run(launcher, a.ToString(), p =>
             {
                 p.EnvironmentVariables["STUB_DISKS"] = Disks;
                 p.EnvironmentVariables["TMPDIR"] = Path.Combine(Dir, "tmp");
@@ -83,8 +91,6 @@ namespace mapUpdate.Tests
                 p.EnvironmentVariables["LANG"] = Lang;
                 p.EnvironmentVariables["STUB_DARWIN_RELEASE"] = DarwinRelease;
             });
-            app.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) { output.Append(e.Data).Append('\n'); Monitor.PulseAll(output); } };
-            app.BeginOutputReadLine();
         }
 
         /// <summary>前回の Expect 以降の出力に text が出るまで待ち、それを含む画面を返す</summary>
@@ -101,6 +107,13 @@ namespace mapUpdate.Tests
                     {
                         int start = all.LastIndexOf("=== ", i, StringComparison.Ordinal);
                         int stop = all.IndexOf("\n===\n", i, StringComparison.Ordinal);
+                        if (start < 0 || all.IndexOf("\n===\n", start, StringComparison.Ordinal) < i)
+                        {
+                            // 画面の外の行(open <url> など)
+                            start = i;
+                            stop = all.IndexOf('\n', i) - 4;
+                            if (stop < 0) { Monitor.Wait(output, 200); continue; }
+                        }
                         if (stop < 0 && DateTime.Now < end) { Monitor.Wait(output, 200); continue; }
                         mark = stop < 0 ? all.Length : stop + 5;
                         return all.Substring(Math.Max(start, 0), mark - Math.Max(start, 0));

@@ -24,7 +24,7 @@ namespace AppKit
     {
         public static NSApplication SharedApplication { get; } = new NSApplication();
         public static TextReader StandInInput { get; set; } = Console.In;
-        public static TextWriter StandInOutput { get; set; } = Console.Out;
+        public static TextWriter StandInOutput { get; set; } = new StreamWriter(Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false)) { AutoFlush = true };
 
         internal const string PidFilePrefix = "standin-app-";
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
