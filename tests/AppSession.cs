@@ -107,7 +107,8 @@ namespace mapUpdate.Tests
                     {
                         int start = all.LastIndexOf("=== ", i, StringComparison.Ordinal);
                         int stop = all.IndexOf("\n===\n", i, StringComparison.Ordinal);
-                        if (start < 0 || all.IndexOf("\n===\n", start, StringComparison.Ordinal) < i)
+                        int e = all.IndexOf("\n===\n", start < 0 ? 0 : start, StringComparison.Ordinal);
+                        if (start < 0 || (e >= 0 && e < i))
                         {
                             // 画面の外の行(open <url> など)
                             start = i;

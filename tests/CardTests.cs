@@ -184,7 +184,8 @@ namespace mapUpdate.Tests
             Assert.Equal(order, list == null ? "" : new string(list.Select(l => (char)l[0]).ToArray()));
         }
 
-        /// <summary>事前取得と再取得の間にカードの内容が変わる: ファイルを名前付きパイプにして 1 回目と 2 回目で違う内容を渡す</summary>
+        /// <summary>事前取得と再取得の間にカードの内容が変わる: ファイルを名前付きパイプにして 1 回目と 2 回目で違う内容を渡す
+        /// (1 回目が読み終わってから 2 回目を書く。万一 3 回目を読めば空を返し、止まらないようにする)</summary>
         [Theory]
         [InlineData("MAP/m7g.lcf", "E022")]
         [InlineData("MAP/map/baseversion.properties", "E021")]
@@ -196,7 +197,7 @@ namespace mapUpdate.Tests
             File.WriteAllText(second, file.EndsWith(".lcf") ? new string('x', 128) : "majorVersion=7GEU\nminorVersion=R01_240601\n");
             File.Delete(fifo);
             Process.Start("mkfifo", "\"" + fifo + "\"").WaitForExit();
-            File.WriteAllText(Path.Combine(dir, "feed.sh"), string.Format("cat '{0}' > '{2}'; cat '{1}' > '{2}'\n", first, second, fifo));
+            File.WriteAllText(Path.Combine(dir, "feed.sh"), string.Format("cat '{0}' > '{2}'; sleep 0.5; cat '{1}' > '{2}'; sleep 5; : > '{2}'\n", first, second, fifo));
             var writer = Process.Start("sh", "\"" + Path.Combine(dir, "feed.sh") + "\"");
             string ret = common.sdInsertCK();
             try { writer.Kill(); } catch (InvalidOperationException) { }

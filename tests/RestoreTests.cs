@@ -150,6 +150,7 @@ namespace mapUpdate.Tests
             }
             finally
             {
+                common.SdDrive = null;
                 Directory.Delete(root, true);
             }
         }
