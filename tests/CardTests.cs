@@ -99,7 +99,11 @@ namespace mapUpdate.Tests
             if (!File.Exists(so)) File.Copy(Path.Combine(AppSession.Repo, "src", "bin", "MapUpdateGlobalAdv.app", "Contents", "MonoBundle", "libRdCIDinfo.so"), so);
         }
 
-        public void Dispose() => Directory.Delete(dir, true);
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("STUB_DISKS", null);
+            Directory.Delete(dir, true);
+        }
 
         static string CidOf(string name) => "03" + BitConverter.ToString(Encoding.ASCII.GetBytes("SD" + name.PadRight(5))).Replace("-", "") + "1012345678018A01";
 
