@@ -129,6 +129,10 @@ namespace mapUpdate.Tests
                 Assert.Contains(") 016 ===", screen);
                 Assert.Contains("btnYes: Connect", screen);
                 Assert.Contains("btnNo: Close", screen);
+                // サーバーが動いてから「接続」: メイン画面へ進む
+                s.StartServer();
+                s.Send("btnYesClick:");
+                Assert.Contains("lblSDInsertMsg: Please insert the map SD card.", s.Expect(") 007 ==="));
             }
         }
 

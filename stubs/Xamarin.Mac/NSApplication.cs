@@ -34,7 +34,7 @@ namespace AppKit
         static Thread mainThread;
         static readonly Queue<Action> queue = new Queue<Action>();
         static readonly List<Session> sessions = new List<Session>();
-        static readonly List<NSWindow> dialogs = new List<NSWindow>();
+        static readonly List<NSWindow> windows = new List<NSWindow>();   // できた順 (Mac と同じ)
         static NSApplicationDelegate appDelegate;
         static NSWindow mainWindow;
         static NSMenu mainMenu;
@@ -59,7 +59,7 @@ namespace AppKit
             RunLoop(() => false);
         }
 
-        public NSWindow[] Windows => (mainWindow == null ? dialogs : dialogs.Prepend(mainWindow)).ToArray();
+        public NSWindow[] Windows => windows.ToArray();
 
         public nint RunModalForWindow(NSWindow theWindow)
         {
@@ -69,7 +69,7 @@ namespace AppKit
                 Invoke(() => code = RunModalForWindow(theWindow));
                 return code;
             }
-            if (!dialogs.Contains(theWindow)) dialogs.Add(theWindow);
+            if (!windows.Contains(theWindow)) windows.Add(theWindow);
             var s = new Session { Window = theWindow };
             sessions.Add(s);
             try { RunLoop(() => s.Stopped); }
@@ -91,7 +91,7 @@ namespace AppKit
             Environment.Exit(0);
         }
 
-        internal static void CloseWindow(NSWindow window) => dialogs.Remove(window);
+        internal static void CloseWindow(NSWindow window) => windows.Remove(window);
 
         // ---- スレッドと作業キュー ----
         static bool OnMainThread => mainThread == null || Thread.CurrentThread == mainThread;
@@ -296,6 +296,7 @@ namespace AppKit
             }
             mainMenu = ReadMenu(doc.Descendants("menu").First(e => (string)e.Attribute("key") == "mainMenu"));
             mainWindow = new NSWindow { Title = (string)doc.Descendants("window").First().Attribute("title") ?? "" };
+            windows.Add(mainWindow);
             XElement del = doc.Descendants("customObject").First(e => (string)e.Attribute("customClass") == "AppDelegate");
             appDelegate = (NSApplicationDelegate)Activator.CreateInstance(FindRegistered("AppDelegate", typeof(NSApplicationDelegate)));
             foreach (XElement o in del.Element("connections")?.Elements("outlet") ?? Enumerable.Empty<XElement>())
