@@ -465,7 +465,8 @@ namespace mapUpdate
                 {
                     try
                     {
-                        Thread oThread = new Thread(new ThreadStart(delegate ()
+                        Exception wmiEx = null;
+                        ThreadStart oProc = delegate ()
                         {
                             // Win32_DiskDriveクラスを継承するオブジェクトコレクションの取得
                             using (ManagementObjectSearcher oMOS1 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive WHERE MediaType = 'Removable media'"))
@@ -513,9 +514,13 @@ namespace mapUpdate
                                     }
                                 }
                             }
-                        }));
+                        };
+                        //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                        Thread oThread = new Thread(() => { try { oProc(); } catch (Exception wex) { wmiEx = wex; } });
                         oThread.Start();
                         oThread.Join();
+                        if (wmiEx != null)
+                            throw wmiEx;
                     }
                     catch (Exception oEx)
                     {

@@ -62,6 +62,7 @@ namespace mapUpdate
             {
                 common.writeLog(common.ErrorLevel.Level1, ex.Message);
                 common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
+                errMsg = ex.Message;
                 res = (HttpWebResponse)ex.Response;
             }
             catch (Exception e)
@@ -127,6 +128,7 @@ namespace mapUpdate
             {
                 common.writeLog(common.ErrorLevel.Level1, ex.Message);
                 common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
+                errMsg = ex.Message;
                 res = (HttpWebResponse)ex.Response;
             }
             catch (Exception e)

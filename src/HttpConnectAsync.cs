@@ -15,6 +15,7 @@ namespace mapUpdate
         private Stream st;
         private IAsyncResult iaResult;
         private AsyncCompletedEventArgs compArgs;
+        private readonly object lockClose = new object();
 
         public delegate void DlProgressChangedEventHandler(Object sender, CancelEventArgs e);
         public delegate void DlCompletedEventHandler(Object sender, AsyncCompletedEventArgs e);
@@ -69,6 +70,7 @@ namespace mapUpdate
                     dlCompleted = pCompleteHandler;
             }
             filePath = pSaveFileName;
+            iaResult = null;
 
             //最大リトライ回数分実行する
             for (int i = 0; i <= Settings.Default.RetryCount; ++i)
@@ -84,11 +86,12 @@ namespace mapUpdate
                     ThreadPool.RegisterWaitForSingleObject(iaResult.AsyncWaitHandle, (state, timeout) => {
                         if (timeout)
                         {
+                            Exception ex = new WebException("ネットワーク異常を検知しました:on Download");
+                            common.ex = ex;         //中断によるコールバック側の通知を抑止する
                             HttpWebRequest req = state as HttpWebRequest;
                             if (req != null)
                                 req.Abort();
                             closeProc();
-                            Exception ex = new WebException("ネットワーク異常を検知しました:on Download");
                             compArgs = new AsyncCompletedEventArgs(ex, false, null);
                             dlCompleted(this, compArgs);
                             return;
@@ -108,7 +111,7 @@ namespace mapUpdate
                         //Retry間隔時間　待ち
                         DateTime dt1 = DateTime.Now;
                         TimeSpan ts = DateTime.Now - dt1;
-                        while (ts.Seconds < Settings.Default.RetryInterval)
+                        while (ts.TotalSeconds < Settings.Default.RetryInterval)
                         {
                             if (common.flagAppExit)
                             {
@@ -139,6 +142,7 @@ namespace mapUpdate
                 HttpWebResponse wr = (HttpWebResponse)((HttpWebRequest)ar.AsyncState).EndGetResponse(ar);
 
                 Stream resStream = wr.GetResponseStream();
+                st = resStream;     //保存ファイルが開けない場合もクローズできるように保持
                 requestData = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 buf = new byte[65536];
                 IAsyncResult readAsyncResult = resStream.BeginRead(buf, 0, buf.Length, new AsyncCallback(ReadCallback), resStream);
@@ -147,11 +151,12 @@ namespace mapUpdate
                 ThreadPool.RegisterWaitForSingleObject(readAsyncResult.AsyncWaitHandle, (state, timeout) => {
                     if (timeout)
                     {
+                        Exception ex = new WebException("ネットワーク異常を検知しました:on ResponseCallback");
+                        common.ex = ex;         //中断によるコールバック側の通知を抑止する
                         HttpWebRequest req = state as HttpWebRequest;
                         if (req != null)
                             req.Abort();
                         closeProc();
-                        Exception ex = new WebException("ネットワーク異常を検知しました:on ResponseCallback");
                         compArgs = new AsyncCompletedEventArgs(ex, false, null);
                         dlCompleted(this, compArgs);
                         return;
@@ -243,6 +248,10 @@ namespace mapUpdate
                     if (ce.Cancel && webReq != null)
                     {
                         webReq.Abort();
+                        //読み込み待ちが無いため中断は通知されない。ここで解放して中止を通知する
+                        closeProc();
+                        compArgs = new AsyncCompletedEventArgs(null, true, null);
+                        dlCompleted(this, compArgs);
                         return;
                     }
                     IAsyncResult readAsyncResult = st.BeginRead(buf, 0, buf.Length, new AsyncCallback(ReadCallback), st);
@@ -250,11 +259,12 @@ namespace mapUpdate
                     ThreadPool.RegisterWaitForSingleObject(readAsyncResult.AsyncWaitHandle, (state, timeout) => {
                         if (timeout)
                         {
+                            Exception ex = new WebException("ネットワーク異常を検知しました");
+                            common.ex = ex;         //中断によるコールバック側の通知を抑止する
                             HttpWebRequest req = state as HttpWebRequest;
                             if (req != null)
                                 req.Abort();
                             closeProc();
-                            Exception ex = new WebException("ネットワーク異常を検知しました");
                             compArgs = new AsyncCompletedEventArgs(ex, false, null);
                             dlCompleted(this, compArgs);
                         }
@@ -296,6 +306,12 @@ namespace mapUpdate
                     common.writeLog(common.ErrorLevel.Level1, e.StackTrace);
                     common.Trace = e.StackTrace;
                 }
+                if (ex.Status != WebExceptionStatus.RequestCanceled)
+                {
+                    //非同期終了、エラー終わり
+                    compArgs = new AsyncCompletedEventArgs(ex, false, null);
+                    dlCompleted(this, compArgs);
+                }
             }
             catch (Exception ex)
             {
@@ -306,7 +322,8 @@ namespace mapUpdate
                 compArgs = new AsyncCompletedEventArgs(ex, false, null);
                 dlCompleted(this, compArgs);
                 
-                st.Close();
+                if (st != null)
+                    st.Close();
                 closeProc();  //!!!!!!このクローズでファイルロック中のを開放しないとファイル削除できヒン!!!!!!
                 try
                 {
@@ -324,19 +341,23 @@ namespace mapUpdate
 
         private void closeProc()
         {
-            if (st != null)
+            //中断とコールバックの両スレッドから呼ばれるため排他する
+            lock (lockClose)
             {
-                st.Close();
-                st = null;
-            }
-            if (requestData != null)
-            {
-                requestData.Close();
-                requestData = null;
-            }
-            if (webReq != null)
-            {
-                webReq = null;
+                if (st != null)
+                {
+                    st.Close();
+                    st = null;
+                }
+                if (requestData != null)
+                {
+                    requestData.Close();
+                    requestData = null;
+                }
+                if (webReq != null)
+                {
+                    webReq = null;
+                }
             }
         }
     }

@@ -123,8 +123,8 @@ namespace mapUpdate
                         {
                             //更新可能期限が当日の場合、見本市が処理終了するのでUTCのOffSetをもたせておく
                             //※現状、ダウンロードは当日分まで可能のため更新可能期限のみ変更
-                            DateTime updateTermUTC_bk = DateTime.ParseExact(updateTerm, "yyyy-MM-ddTHH:mm:ss.fffZ", null);
-                            updateTerm = updateTermUTC_bk.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
+                            DateTime updateTermUTC_bk = DateTime.ParseExact(updateTerm, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+                            updateTerm = updateTermUTC_bk.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
 
                             common.writeLog(common.ErrorLevel.Level3, "更新可能期限(UTC):" + updateTerm);
                             common.writeLog(common.ErrorLevel.Level3, "DL可能期限-1Day:" + downloadTerm);
@@ -300,9 +300,15 @@ namespace mapUpdate
                             //更新可能期限が当日の場合、見本市が処理終了するのでUTCのOffSetをもたせておく
                             //※現状、ダウンロードは当日分まで可能のため更新可能期限のみ変更
                             System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(common.dicLangNameCode["English"]);
-                            DateTime updateTermUTC_bk = DateTime.ParseExact(mapUpdateTerm, "yyyy-MM-ddTHH:mm:ss.fffZ", null);
-                            mapUpdateTerm = updateTermUTC_bk.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
-                            System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(common.CultureName);
+                            try
+                            {
+                                DateTime updateTermUTC_bk = DateTime.ParseExact(mapUpdateTerm, "yyyy-MM-ddTHH:mm:ss.fffZ", null);
+                                mapUpdateTerm = updateTermUTC_bk.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
+                            }
+                            finally
+                            {
+                                System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(common.CultureName);
+                            }
 
                             
                             common.writeLog(common.ErrorLevel.Level3, "更新可能期限-1Day:" + mapUpdateTerm);

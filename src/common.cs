@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Net;
 using System.Reflection;
@@ -525,7 +526,7 @@ namespace mapUpdate
                     {
                         DateTime st = DateTime.Now;
                         TimeSpan ts = DateTime.Now - st;
-                        while (ts.Seconds < Settings.Default.RetryInterval)
+                        while (ts.TotalSeconds < Settings.Default.RetryInterval)
                         {
                             if (common.flagAppExit)
                             {
@@ -574,6 +575,7 @@ namespace mapUpdate
             if (webResponse.StatusCode != HttpStatusCode.OK)
             {
                 writeLog(ErrorLevel.Level3, "HttpStatusCode.OK以外");
+                webResponse.Close();
                 errMsg = messages.getMsg("E999");
                 Trace = Environment.StackTrace;
                 if (isBravibex)
@@ -628,7 +630,7 @@ namespace mapUpdate
                         {
                             DateTime st = DateTime.Now;
                             TimeSpan ts = DateTime.Now - st;
-                            while (ts.Seconds < Settings.Default.RetryInterval)
+                            while (ts.TotalSeconds < Settings.Default.RetryInterval)
                             {
                                 if (common.flagAppExit)
                                 {
@@ -1677,7 +1679,8 @@ namespace mapUpdate
             // WMIから物理ドライブ情報を取得
             try
             {
-                Thread wmiThread = new Thread(() =>
+                Exception wmiEx = null;
+                ThreadStart wmiProc = () =>
                 {
                     using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive WHERE MediaType='Removable Media'"))
                     {
@@ -1735,9 +1738,13 @@ namespace mapUpdate
                             }
                         }
                     }
-                });
+                };
+                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
                 wmiThread.Start();
                 wmiThread.Join();
+                if (wmiEx != null)
+                    throw wmiEx;
             }
             catch (Exception ex)
             {
@@ -1943,7 +1950,8 @@ namespace mapUpdate
             {
                 try
                 {
-                    Thread wmiThread = new Thread(() =>
+                    Exception wmiEx = null;
+                    ThreadStart wmiProc = () =>
                     {
                         using (ManagementObjectSearcher mSearcher = new ManagementObjectSearcher(@"root\CIMV2",
                             "SELECT * FROM Win32_DiskDrive WHERE MediaType='Removable Media'"))
@@ -1986,9 +1994,13 @@ namespace mapUpdate
                                 }
                             }
                         }
-                    });
+                    };
+                    //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                    Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
                     wmiThread.Start();
                     wmiThread.Join();
+                    if (wmiEx != null)
+                        throw wmiEx;
                 }
                 catch (Exception e)
                 {
@@ -2198,7 +2210,8 @@ namespace mapUpdate
                 query = "select * from Win32_Volume WHERE DriveLetter = '"
                      + name + "'";
                 //フォーマット
-                Thread wmiThread = new Thread(() =>
+                Exception wmiEx = null;
+                ThreadStart wmiProc = () =>
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                     {
@@ -2304,9 +2317,13 @@ namespace mapUpdate
                             }
                         }
                     }
-                });
+                };
+                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
                 wmiThread.Start();
                 wmiThread.Join();
+                if (wmiEx != null)
+                    throw wmiEx;
 
                 errorMessage = msg;
             }
@@ -2332,7 +2349,8 @@ namespace mapUpdate
 
             try
             {
-                Thread wmiThread = new Thread(() =>
+                Exception wmiEx = null;
+                ThreadStart wmiProc = () =>
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                         "ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + driveLetter + "'} WHERE ResultClass=Win32_DiskPartition"))
@@ -2358,9 +2376,13 @@ namespace mapUpdate
                             }
                         }
                     }
-                });
+                };
+                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
                 wmiThread.Start();
                 wmiThread.Join();
+                if (wmiEx != null)
+                    throw wmiEx;
             }
             catch (Exception e)
             {
@@ -2557,7 +2579,8 @@ assign
             {
                 common.writeLog(ErrorLevel.Level3, "ドライブレター変更: " + oldDriveLetter + " → " + newDriveLetter);
 
-                Thread wmiThread = new Thread(() =>
+                Exception wmiEx = null;
+                ThreadStart wmiProc = () =>
                 {
                     // 1. Win32_Volumeを使用してドライブレターを変更
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
@@ -2580,9 +2603,13 @@ assign
                             result = 0;
                         }
                     }
-                });
+                };
+                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
                 wmiThread.Start();
                 wmiThread.Join();
+                if (wmiEx != null)
+                    throw wmiEx;
             }
             catch (ManagementException me)
             {
@@ -2614,7 +2641,8 @@ assign
 
             try
             {
-                Thread wmiThread = new Thread(() =>
+                Exception wmiEx = null;
+                ThreadStart wmiProc = () =>
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                         "ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + physicalDrivePath + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
@@ -2636,9 +2664,13 @@ assign
                             }
                         }
                     }
-                });
+                };
+                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
+                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
                 wmiThread.Start();
                 wmiThread.Join();
+                if (wmiEx != null)
+                    throw wmiEx;
             }
             catch (Exception e)
             {
@@ -2766,19 +2798,20 @@ assign
             string volName;
             getDiskInfo(pPartition).TryGetValue("Volume Name", out volName);
             common.writeLog(ErrorLevel.Level3, "フォーマット:" + pPartition + " " + volName);
-            execDiskutil("eraseVolume MS-DOS \"" + volName + "\" " + pPartition, ref status);
+            execDiskutil(new string[] { "eraseVolume", "MS-DOS", volName ?? "", pPartition }, ref status);
             return status == 0;
         }
 
         /// <summary>
         /// diskutil コマンド実行
         /// </summary>
-        public static string execDiskutil(string pArgs, ref int pStatus)
+        public static string execDiskutil(string[] pArgs, ref int pStatus)
         {
             Foundation.NSPipe pipeOut = new Foundation.NSPipe();
             Foundation.NSTask ntask = new Foundation.NSTask();
             ntask.LaunchPath = "/bin/sh";
-            ntask.Arguments = new string[] { "-c", "diskutil " + pArgs };
+            // 引数はシェルに解釈させず、そのまま diskutil に渡す
+            ntask.Arguments = new string[] { "-c", "diskutil \"$@\"", "diskutil" }.Concat(pArgs).ToArray();
             ntask.StandardOutput = pipeOut;
             ntask.Launch();
             Foundation.NSData data = pipeOut.ReadHandle.ReadDataToEndOfFile();
@@ -2797,7 +2830,7 @@ assign
         {
             Dictionary<string, string> dicInfo = new Dictionary<string, string>();
             int status = 0;
-            foreach (string line in execDiskutil("info \"" + pTarget + "\"", ref status).Split('\n'))
+            foreach (string line in execDiskutil(new string[] { "info", pTarget }, ref status).Split('\n'))
             {
                 int idx = line.IndexOf(':');
                 if (idx > 0)

@@ -136,6 +136,19 @@ namespace mapUpdate.Tests
             Assert.Single(common.DriveVlf[vol]);
         }
 
+        /// <summary>ボリューム名の引用符はシェルに解釈させず diskutil に渡す (検知とフォーマット)</summary>
+        [Fact]
+        public void CardWithQuotesInItsVolumeNameIsFoundAndFormatted()
+        {
+            string vol = Insert(), named = Path.Combine(dir, "Map \"EU\"");
+            Directory.Move(vol, named);
+            File.WriteAllText(Disks, File.ReadAllText(Disks).Replace(vol, named));
+            Assert.Equal("0", common.sdInsertCK());
+            Assert.Equal(named, common.SdDrive.firstDriver);
+            Assert.True(common.foramtDrive("disk4s1"));
+            Assert.Empty(Directory.GetFileSystemEntries(named));
+        }
+
         [Theory]
         [InlineData("7GEN", "eu")]
         [InlineData("7GN", "us")]
