@@ -477,8 +477,8 @@ namespace mapUpdate
                                     // フィジカルのドライブIDを取得
                                     string sDeviceID = (String)oMO1.GetPropertyValue("DeviceID");
                                     // なくてもいいが、確認用にベンダーとモデルをコールしておく
-                                    string sManufacturer = oMO1["Manufacturer"].ToString();
-                                    string sModel = oMO1["Model"].ToString();
+                                    string sManufacturer = oMO1["Manufacturer"]?.ToString();
+                                    string sModel = oMO1["Model"]?.ToString();
 
                                     // DiskDriveに紐づいて存在するパーテーションを取得
                                     System.Text.StringBuilder oQuery = new System.Text.StringBuilder();
