@@ -138,7 +138,6 @@ namespace mapUpdate {
                     AppKit.NSApplication.SharedApplication.RunModalForWindow(myController.Window);
                     myController.Close();
                     myController.Dispose();
-                    AppKit.NSApplication.Main(arguments);
                 }
                 AppKit.NSApplication.SharedApplication.Terminate(this);
             }

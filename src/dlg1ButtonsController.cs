@@ -25,7 +25,7 @@ namespace mapUpdate
         {
             common.writeLog(common.ErrorLevel.Level3, "ボタン1ダイアログ作成 ID:" + pDlgID + ",ボタン1:" + pBtnText);
             common.writeLog(common.ErrorLevel.Level1,  pMsg.Replace("\r\n", " ") );
-            if (pMsg.Substring(1, 4) == "E999")
+            if (pMsg.Length >= 5 && pMsg.Substring(1, 4) == "E999")
             {
                 common.writeLog(common.ErrorLevel.Level1, common.Trace);
             }

@@ -86,6 +86,7 @@ namespace mapUpdate
             base .AwakeFromNib ();
             lblMsg.StringValue = _pMsg;
             lblMsg.LineBreakMode = NSLineBreakMode.ByWordWrapping;
+            lblMsg.Alignment = _pAlignment;
             this.btnYes.Title = _pBtn1Text;
 
             this.btnNo.Title = _pBtn2Text;

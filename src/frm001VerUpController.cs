@@ -99,6 +99,7 @@ namespace mapUpdate
             td.SetValueForKey( color, new NSString( "NSColor" ) );
             td.SetValueForKey( font, new NSString( "NSFont" ) );
             var twitter = new NSAttributedString( "https://download-portal.example/download.html", td );
+            btnUrl.AttributedTitle = twitter;
 
         }
 

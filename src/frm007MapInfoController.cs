@@ -2986,7 +2986,7 @@ namespace mapUpdate
          Boolean ret = false;
             Boolean _IsBkup = true;
 
-            if (common.SdDrive.firstDriver == "/dev/null")
+            if (common.SdDrive?.firstDriver == "/dev/null")
             {
                string msgChk = messages.getMsg("E008");
                dlg1ButtonsController pDlg1Controller = new dlg1ButtonsController(msgChk, "017");

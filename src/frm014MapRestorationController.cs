@@ -22,7 +22,7 @@ namespace mapUpdate
 
         private NSOperationQueue _queue = null;                             //スレッドのオペレーションキュー
 
-        private macApi.SDCheckStatus IsSDCheck = macApi.SDCheckStatus.Continue;
+        private volatile macApi.SDCheckStatus IsSDCheck = macApi.SDCheckStatus.Continue;
 
         private bool firstView = true;  // 初回表示
 
@@ -273,7 +273,7 @@ namespace mapUpdate
                 string tempDir = bkupPath;
                 if (string.IsNullOrEmpty(tempDir))
                 {
-                    throw new System.IO.FileNotFoundException("tempDir:${tempDir}");
+                    throw new System.IO.FileNotFoundException($"tempDir:{tempDir}");
                 }
 
                 common.writeLog(common.ErrorLevel.Level3, "復元ファイルフォルダ:" + tempDir);
@@ -624,7 +624,12 @@ namespace mapUpdate
                                     appInfo.Update();
                                     Api.ErrorInfo(common.SdDrive, appInfo.ToString());
 
-                                    break;
+                                    //SDカードへの書込み不可
+                                    this.BeginInvokeOnMainThread(() =>
+                                    {
+                                        this.showErrDlg("E007");
+                                    });
+                                    return false;
                                 }
                             }
 

@@ -64,7 +64,7 @@ namespace mapUpdate
         /// <summary>
         /// SDカード表示チェックのダイアログcloseを確認するフラグ
         /// </summary>
-        private bool closed = true;
+        private volatile bool closed = true;
         /// <summary>
         /// ダイアログ表示フラグ
         /// </summary>

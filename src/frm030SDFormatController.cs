@@ -35,7 +35,7 @@ namespace mapUpdate
         /// <summary>
         /// 処理終了フラグ
         /// </summary>
-        private bool closed = true;
+        private volatile bool closed = true;
 
         /// <summary>
         /// 復元完了ダイアログ表示制御フラグ
@@ -513,10 +513,14 @@ namespace mapUpdate
             {
                 String str = messages.getMsg("E999").Replace("%1", "007").Replace("%2", common.strSDState[(int)common.SDState]);
 
-                dlg1ButtonsController vFrmDlg = new dlg1ButtonsController(str, "017");
-                NSApplication.SharedApplication.RunModalForWindow(vFrmDlg.Window);
-                vFrmDlg.Close();
-                vFrmDlg.Dispose();
+                // 完了ブロック(バックグラウンドスレッド)から呼ばれるため、ダイアログはメインスレッドで表示する
+                base.InvokeOnMainThread(() =>
+                {
+                    dlg1ButtonsController vFrmDlg = new dlg1ButtonsController(str, "017");
+                    NSApplication.SharedApplication.RunModalForWindow(vFrmDlg.Window);
+                    vFrmDlg.Close();
+                    vFrmDlg.Dispose();
+                });
 
                 // エラー情報
                 AppInfo appInfo = AppInfo.GetInstance();
@@ -535,7 +539,7 @@ namespace mapUpdate
             if (result != "0")
             {
                 // エラーの場合
-                common.serverErrorProc(result, "007", false);
+                base.InvokeOnMainThread(() => common.serverErrorProc(result, "007", false));
                 return false;
             }
 

@@ -50,6 +50,26 @@ namespace mapUpdate.Tests
         }
 
         [Fact]
+        public void AuthServerErrorThenUpdateShowsE002()
+        {
+            using (var s = new AppSession())
+            using (var l = new System.Net.HttpListener())
+            {
+                s.Start();
+                s.Expect(") 007 ===");
+                // 車両認証が 404 (E023) になるサーバーに替えてからカードを入れる
+                s.StopServer();
+                l.Prefixes.Add("http://127.0.0.1:" + s.Port + "/");
+                l.Start();
+                new Thread(() => { try { while (true) { var c = l.GetContext(); c.Response.StatusCode = 404; c.Response.Close(); } } catch { } }) { IsBackground = true }.Start();
+                s.MakeCard("CARD1", "7GEU240301");
+                s.Do("[E023]", "btn1Click:");
+                s.Do(") 007 ===", "btnUpdateClick:");
+                s.Expect("[E002]");
+            }
+        }
+
+        [Fact]
         public void MapCardWithTwoPartitionsGivesE014()
         {
             using (var s = new AppSession())

@@ -110,6 +110,32 @@ namespace mapUpdate.Tests
         }
 
         [Fact]
+        public void RestoreOverUndeletableCardFileShowsE007()
+        {
+            using (var s = new AppSession())
+            {
+                string vol = s.MakeCard("CARD1", "7GEU240301");
+                AddBackup(s, Cid(s, vol), Bk, vol);
+                s.MakeCard("CARD1", "7GEU240601");
+                string roads = Path.Combine(vol, "MAP", "map", "roads.dat");
+                Sh("chattr +i '" + roads + "'");                                          // root でも消せないファイル
+                try
+                {
+                    s.Start();
+                    s.Expect("lblMapVersion: 2024Q2");
+                    s.Send("menu Restore/Restore/" + Bk);
+                    s.Do("[I012]", "btnYesClick:");
+                    s.Do("[I007]", "btn1Click:");                                             // 007 に戻ると途中まで戻したカードは壊れている
+                    s.Expect("[E007]");
+                }
+                finally
+                {
+                    Sh("chattr -i '" + roads + "'");
+                }
+            }
+        }
+
+        [Fact]
         public void CardEjectedDuringRestoreShowsE008()
         {
             using (var s = new AppSession())

@@ -59,6 +59,11 @@ namespace mapUpdate.Tests
                 s.Start();
                 s.Do(") 007 ===", "menu Language/Deutsch");
                 Assert.Contains("menu Language/Deutsch [on]", s.Expect(") 007 ==="));
+                // 再起動できない(ランチャーを実行できない)ときは E017 を出して終わる
+                System.Diagnostics.Process.Start("chmod", "-x \"" + Path.Combine(s.Bundle, "Contents", "MacOS", "MapUpdateGlobalAdv") + "\"").WaitForExit();
+                s.Send("menu Language/English");
+                s.Do("[E017]", "btn1Click:");
+                Assert.Equal(0, s.WaitExit());
             }
         }
 

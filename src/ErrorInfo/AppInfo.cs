@@ -120,7 +120,7 @@ namespace mapUpdate.ErrorInfo
                 foreach (DriveInfo drive in this.preDriveInfo) {
                     try {
                         stb.Append(drive.Name).Append("/").Append(drive.DriveFormat).Append("/").Append(drive.DriveType);
-                        stb.Append("/").Append(drive.VolumeLabel).Append(drive.AvailableFreeSpace).Append("/").Append(drive.TotalSize);
+                        stb.Append("/").Append(drive.VolumeLabel).Append("/").Append(drive.AvailableFreeSpace).Append("/").Append(drive.TotalSize);
                         stb.Append(Newline);
                     }catch (Exception) {
                         stb.Append(drive.Name).Append(" is throw Exception").Append(Newline);
@@ -137,7 +137,7 @@ namespace mapUpdate.ErrorInfo
                 foreach (DriveInfo drive in this.startDriveInfo) {
                     try {
                         stb.Append(drive.Name).Append("/").Append(drive.DriveFormat).Append("/").Append(drive.DriveType);
-                        stb.Append("/").Append(drive.VolumeLabel).Append(drive.AvailableFreeSpace).Append("/").Append(drive.TotalSize);
+                        stb.Append("/").Append(drive.VolumeLabel).Append("/").Append(drive.AvailableFreeSpace).Append("/").Append(drive.TotalSize);
                         stb.Append(Newline);
                     }catch (Exception) {
                         stb.Append(drive.Name).Append(" is throw Exception").Append(Newline);
@@ -154,7 +154,7 @@ namespace mapUpdate.ErrorInfo
                 foreach (DriveInfo drive in this.currentDriveInfo) {
                     try {
                         stb.Append(drive.Name).Append("/").Append(drive.DriveFormat).Append("/").Append(drive.DriveType);
-                        stb.Append("/").Append(drive.VolumeLabel).Append(drive.AvailableFreeSpace).Append("/").Append(drive.TotalSize);
+                        stb.Append("/").Append(drive.VolumeLabel).Append("/").Append(drive.AvailableFreeSpace).Append("/").Append(drive.TotalSize);
                         stb.Append(Newline);
                     }catch (Exception) {
                         stb.Append(drive.Name).Append(" is throw Exception").Append(Newline);
@@ -207,7 +207,7 @@ namespace mapUpdate.ErrorInfo
                 stb.Append(addInfo).Append(Newline);
             }
 
-            stb.Append("---logfile---[").Append(logfile.Count).Append("]").Append(Newline);
+            stb.Append("---logfile---[").Append(logfile?.Count).Append("]").Append(Newline);
             if (logfile != null) {
                 while ( 0 < logfile.Count ) {
                     stb.Append(logfile.Dequeue()).Append(Newline);

@@ -99,6 +99,10 @@ namespace mapUpdate.Util
                 StringBuilder sb = new StringBuilder();
                 foreach (BkupInfo i in infos)
                 {
+                    if (i.HasDeleted)
+                    {
+                        continue;
+                    }
                     sb.Append(i.Name).Append(',').Append(i.CidHash).Append(',')
                       .Append(i.RegistDate.ToString(DATE_FORMAT, CultureInfo.InvariantCulture)).Append(',').Append(i.Path).Append('\n');
                 }
