@@ -465,8 +465,7 @@ namespace mapUpdate
                 {
                     try
                     {
-                        Exception wmiEx = null;
-                        ThreadStart oProc = delegate ()
+                        common.runWmiThread(new ThreadStart(delegate ()
                         {
                             // Win32_DiskDriveクラスを継承するオブジェクトコレクションの取得
                             using (ManagementObjectSearcher oMOS1 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive WHERE MediaType = 'Removable media'"))
@@ -514,13 +513,7 @@ namespace mapUpdate
                                     }
                                 }
                             }
-                        };
-                        //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                        Thread oThread = new Thread(() => { try { oProc(); } catch (Exception wex) { wmiEx = wex; } });
-                        oThread.Start();
-                        oThread.Join();
-                        if (wmiEx != null)
-                            throw wmiEx;
+                        }));
                     }
                     catch (Exception oEx)
                     {

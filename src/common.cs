@@ -1679,8 +1679,7 @@ namespace mapUpdate
             // WMIから物理ドライブ情報を取得
             try
             {
-                Exception wmiEx = null;
-                ThreadStart wmiProc = () =>
+                runWmiThread(() =>
                 {
                     using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive WHERE MediaType='Removable Media'"))
                     {
@@ -1738,13 +1737,7 @@ namespace mapUpdate
                             }
                         }
                     }
-                };
-                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
-                wmiThread.Start();
-                wmiThread.Join();
-                if (wmiEx != null)
-                    throw wmiEx;
+                });
             }
             catch (Exception ex)
             {
@@ -1950,8 +1943,7 @@ namespace mapUpdate
             {
                 try
                 {
-                    Exception wmiEx = null;
-                    ThreadStart wmiProc = () =>
+                    runWmiThread(() =>
                     {
                         using (ManagementObjectSearcher mSearcher = new ManagementObjectSearcher(@"root\CIMV2",
                             "SELECT * FROM Win32_DiskDrive WHERE MediaType='Removable Media'"))
@@ -1994,13 +1986,7 @@ namespace mapUpdate
                                 }
                             }
                         }
-                    };
-                    //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                    Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
-                    wmiThread.Start();
-                    wmiThread.Join();
-                    if (wmiEx != null)
-                        throw wmiEx;
+                    });
                 }
                 catch (Exception e)
                 {
@@ -2210,8 +2196,7 @@ namespace mapUpdate
                 query = "select * from Win32_Volume WHERE DriveLetter = '"
                      + name + "'";
                 //フォーマット
-                Exception wmiEx = null;
-                ThreadStart wmiProc = () =>
+                runWmiThread(() =>
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                     {
@@ -2317,13 +2302,7 @@ namespace mapUpdate
                             }
                         }
                     }
-                };
-                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
-                wmiThread.Start();
-                wmiThread.Join();
-                if (wmiEx != null)
-                    throw wmiEx;
+                });
 
                 errorMessage = msg;
             }
@@ -2349,8 +2328,7 @@ namespace mapUpdate
 
             try
             {
-                Exception wmiEx = null;
-                ThreadStart wmiProc = () =>
+                runWmiThread(() =>
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                         "ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + driveLetter + "'} WHERE ResultClass=Win32_DiskPartition"))
@@ -2376,13 +2354,7 @@ namespace mapUpdate
                             }
                         }
                     }
-                };
-                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
-                wmiThread.Start();
-                wmiThread.Join();
-                if (wmiEx != null)
-                    throw wmiEx;
+                });
             }
             catch (Exception e)
             {
@@ -2579,8 +2551,7 @@ assign
             {
                 common.writeLog(ErrorLevel.Level3, "ドライブレター変更: " + oldDriveLetter + " → " + newDriveLetter);
 
-                Exception wmiEx = null;
-                ThreadStart wmiProc = () =>
+                runWmiThread(() =>
                 {
                     // 1. Win32_Volumeを使用してドライブレターを変更
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
@@ -2603,13 +2574,7 @@ assign
                             result = 0;
                         }
                     }
-                };
-                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
-                wmiThread.Start();
-                wmiThread.Join();
-                if (wmiEx != null)
-                    throw wmiEx;
+                });
             }
             catch (ManagementException me)
             {
@@ -2641,8 +2606,7 @@ assign
 
             try
             {
-                Exception wmiEx = null;
-                ThreadStart wmiProc = () =>
+                runWmiThread(() =>
                 {
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                         "ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + physicalDrivePath + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
@@ -2664,13 +2628,7 @@ assign
                             }
                         }
                     }
-                };
-                //WMIの例外はスレッド内で捕まえ、下のcatchで処理する
-                Thread wmiThread = new Thread(() => { try { wmiProc(); } catch (Exception wex) { wmiEx = wex; } });
-                wmiThread.Start();
-                wmiThread.Join();
-                if (wmiEx != null)
-                    throw wmiEx;
+                });
             }
             catch (Exception e)
             {
@@ -2785,6 +2743,19 @@ assign
                 common.writeLog(ErrorLevel.Level1, e.StackTrace);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// WMI処理を別スレッドで実行する。スレッド内の例外は呼び出し元のcatchで処理できるように投げ直す
+        /// </summary>
+        public static void runWmiThread(ThreadStart pProc)
+        {
+            Exception wmiEx = null;
+            Thread wmiThread = new Thread(() => { try { pProc(); } catch (Exception wex) { wmiEx = wex; } });
+            wmiThread.Start();
+            wmiThread.Join();
+            if (wmiEx != null)
+                throw wmiEx;
         }
 
         /// <summary>
