@@ -201,13 +201,13 @@ namespace mapUpdate
         private bool deleteSDData()
         {
             common.writeLog(common.ErrorLevel.Level3, "SDデータ削除");
-            bool flag = false;
+            bool deleted = false;
             try
             {
                 common.writeLog(common.ErrorLevel.Level3, "ドライブフォーマット");
                 // データ削除
-                flag = deleteSDData7G();
-                if (!flag)
+                deleted = deleteSDData7G();
+                if (!deleted)
                 {
                     throw new Exception();
                 }
@@ -230,7 +230,7 @@ namespace mapUpdate
                     });
 
                 }
-                else if (!flag)
+                else if (!deleted)
                 {
                     //ドライブフォーマットエラー
                     this.BeginInvokeOnMainThread(() =>
@@ -313,7 +313,7 @@ namespace mapUpdate
                         List<string> infos = FileUtil.GetAllFilesInfo(targetDriver, ref counter, FileUtil.ListCountMax);
                         foreach (var info in infos)
                         {
-                            var info1 = info.Split('\t');
+                            var info1 = info.Split(FileUtil.Delimiter);
                             try
                             {
                                 string filename = Path.GetFileName(info1[0]);
@@ -502,11 +502,11 @@ namespace mapUpdate
                 List<string> fileinfos = FileUtil.GetAllFilesInfo(restoration, ref resultCount, FileUtil.ListCountMax);
 
                 // 11.復元データの確認
-                List<string> willDeleteFiles = new List<string>();
+                List<string> restoreFiles = new List<string>();
                 foreach (string info in fileinfos)
                 {
                     string[] info1 = info.Split(FileUtil.Delimiter);
-                    willDeleteFiles.Add(info1[0]);
+                    restoreFiles.Add(info1[0]);
                 }
 
                 //【先に、空ディレクトリを作る】
@@ -538,16 +538,16 @@ namespace mapUpdate
                     if (fileCount == 0)
                     {
                         common.writeLog(common.ErrorLevel.Level3, "Add dir:" + path);
-                        willDeleteFiles.Add(path);
+                        restoreFiles.Add(path);
                     }
                 }
 
                 // 実行
-                string[] willDeleteFilesArray = willDeleteFiles.ToArray();
-                for (int i = 0; i < willDeleteFilesArray.Length; i++)
+                string[] restoreFilesArray = restoreFiles.ToArray();
+                for (int i = 0; i < restoreFilesArray.Length; i++)
                 {
                     //MacOS出力先(メディアパス除く)
-                    string target = willDeleteFilesArray[i].Replace(restoration + "/", "");
+                    string target = restoreFilesArray[i].Replace(restoration + "/", "");
 
                     //出力先
                     //Ver7Gの場合
@@ -563,7 +563,7 @@ namespace mapUpdate
                     for (int cntFileCheck = 1; cntFileCheck <= 3; cntFileCheck++)
                     {
                         //デバッグログ出力
-                        common.writeLog(common.ErrorLevel.Level3, "データ復元開始:" + willDeleteFilesArray[i]);
+                        common.writeLog(common.ErrorLevel.Level3, "データ復元開始:" + restoreFilesArray[i]);
 
                         //SDドライブ確認
                         this.IsSDCheck = SDCheckStatus.Continue;
@@ -597,7 +597,7 @@ namespace mapUpdate
                         }
 
                         //対象が空ディレクトリかどうか
-                        if (Directory.Exists(willDeleteFilesArray[i]))
+                        if (Directory.Exists(restoreFilesArray[i]))
                         {
                             //復元先にディレクトリを作成
                             Directory.CreateDirectory(targetDriver);
@@ -637,7 +637,7 @@ namespace mapUpdate
                             //復元データコピー
                             //MacOS版では、NSFileManagerを使用して、ファイルをコピーする
                             NSError error;
-                            NSFileManager.DefaultManager.Copy(willDeleteFilesArray[i], targetDriver, out error);
+                            NSFileManager.DefaultManager.Copy(restoreFilesArray[i], targetDriver, out error);
                             if (error != null)
                             {
                                 string errMsg = error.LocalizedDescription;
@@ -647,10 +647,10 @@ namespace mapUpdate
                         }
 
                         //デバッグログ出力
-                        common.writeLog(common.ErrorLevel.Level3, "データ復元終了:" + willDeleteFilesArray[i]);
+                        common.writeLog(common.ErrorLevel.Level3, "データ復元終了:" + restoreFilesArray[i]);
 
                         //復元データのダイジェスト値比較
-                        if (common.binaryCompare(willDeleteFilesArray[i], targetDriver))
+                        if (common.binaryCompare(restoreFilesArray[i], targetDriver))
                         {
                             common.writeLog(common.ErrorLevel.Level3, "整合性OK");
                             //データ復元プログレスバー (確認の1 + 復元済み件数。i はメインスレッドでの実行時には進んでいるため値を退避)
@@ -665,7 +665,7 @@ namespace mapUpdate
                         if (cntFileCheck == 3)
                         {
                             common.Trace = string.Join("\r\n", NSThread.NativeCallStack);
-                            common.writeLog(common.ErrorLevel.Level3, "復元検証失敗3回目:" + willDeleteFilesArray[i]);
+                            common.writeLog(common.ErrorLevel.Level3, "復元検証失敗3回目:" + restoreFilesArray[i]);
 
                             //ダイジェスト値が異なる場合はエラーを通知
                             this.BeginInvokeOnMainThread(() =>

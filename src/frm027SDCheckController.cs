@@ -286,7 +286,7 @@ namespace mapUpdate
                 this.View.Window.ContentMaxSize = dispfrm.View.Frame.Size;
                 this.View.Window.ContentMinSize = dispfrm.View.Frame.Size;
                 this.firstView = true;
-                this.View.Window.ContentView = (NSView)dispfrm.View;
+                this.View.Window.ContentView = dispfrm.View;
             }
             catch (Exception e)
             {
@@ -647,18 +647,18 @@ namespace mapUpdate
                         if (strSDmd5sum != null)
                         {
                             // マップファイルのMD5ハッシュ値チェック
-                            bool isok = true;
+                            bool mismatch = true;
 
-                            foreach (var md5List in kVp.Value)
+                            foreach (var md5 in kVp.Value)
                             {
                                 // 大文字小文字を無視して比較する
-                                if (string.Equals(strSDmd5sum, md5List, StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(strSDmd5sum, md5, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    isok = false;
+                                    mismatch = false;
                                     break;
                                 }
                             }
-                            if (isok)
+                            if (mismatch)
                             {
                                 this.isDurty = true;
                                 common.writeLog(common.ErrorLevel.Level1, "Corrupted file (md5 fail):[" + filePath + "] SDmd5sum:[" + strSDmd5sum + "]");

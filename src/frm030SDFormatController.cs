@@ -506,17 +506,17 @@ namespace mapUpdate
         private bool updateStartNotify()
         {
 
-            string cmuSerial;
+            string cmuVersion;
             // CMUバージョンIDからCMUバージョン名とCMUシリアル番号に分ける
-            string result = common.getCmuVersionName(common.UpdateInfo.selectedCmuDisp, out cmuSerial);
+            string result = common.getCmuVersionName(common.UpdateInfo.selectedCmuDisp, out cmuVersion);
             if (result != "0")
             {
-                String str = messages.getMsg("E999").Replace("%1", "007").Replace("%2", common.strSDState[(int)common.SDState]);
+                String errMsg = messages.getMsg("E999").Replace("%1", "007").Replace("%2", common.strSDState[(int)common.SDState]);
 
                 // 完了ブロック(バックグラウンドスレッド)から呼ばれるため、ダイアログはメインスレッドで表示する
                 base.InvokeOnMainThread(() =>
                 {
-                    dlg1ButtonsController vFrmDlg = new dlg1ButtonsController(str, "017");
+                    dlg1ButtonsController vFrmDlg = new dlg1ButtonsController(errMsg, "017");
                     NSApplication.SharedApplication.RunModalForWindow(vFrmDlg.Window);
                     vFrmDlg.Close();
                     vFrmDlg.Dispose();
@@ -534,7 +534,7 @@ namespace mapUpdate
 
 			cid = common.CidHash;
 
-            result = Api.StartDataUpdate(cid, common.UpdateInfo.currentMapVersion, cmuSerial);
+            result = Api.StartDataUpdate(cid, common.UpdateInfo.currentMapVersion, cmuVersion);
 
             if (result != "0")
             {
