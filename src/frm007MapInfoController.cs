@@ -351,8 +351,8 @@ namespace mapUpdate
                 }
                 this.lblSDInsertMsg.Hidden = true;
                 this.btnSDReload.Hidden = true;
-                AppInfo _appInfo = AppInfo.GetInstance();
-                _appInfo.UpdateDriveInfoStart();
+                AppInfo appInfo = AppInfo.GetInstance();
+                appInfo.UpdateDriveInfoStart();
             }
             // 挿抜してなければなにもしない
             if (deviceState != beforeDeviceState || !common.chkSdDrive(beforeSdDrive))
@@ -1501,8 +1501,8 @@ namespace mapUpdate
 
          if (isMapWrited)
          {
-            int ListCountMax = 0;
-           fileCnt = FileUtil.GetAllFilesInfo(bkupMapInfo, ref ListCountMax, FileUtil.ListCountMax, false).Count;
+            int counter = 0;
+           fileCnt = FileUtil.GetAllFilesInfo(bkupMapInfo, ref counter, FileUtil.ListCountMax, false).Count;
          }
          IsDeviceCheckAvail = true;
       }
@@ -1625,13 +1625,13 @@ namespace mapUpdate
                else
                {
                   string strMsg = messages.getMsg("W001");
-                  dlg2ButtonsController pDlg1Controller = new dlg2ButtonsController(strMsg,
+                  dlg2ButtonsController pDlg2Controller = new dlg2ButtonsController(strMsg,
                                                                                      Resources.BtnTxtUpdateAgain,
                                                                                      Resources.BtnTxtAbort,"020");
-                  var result = NSApplication.SharedApplication.RunModalForWindow (pDlg1Controller.Window);
+                  var result = NSApplication.SharedApplication.RunModalForWindow (pDlg2Controller.Window);
 
-                  pDlg1Controller.Close ();
-                  pDlg1Controller.Dispose ();
+                  pDlg2Controller.Close ();
+                  pDlg2Controller.Dispose ();
 
                   if (result == dlg2ButtonsController.YES)
                   {
@@ -1687,8 +1687,8 @@ namespace mapUpdate
       {
          common.writeLog(common.ErrorLevel.Level3, "SD-vin情報取得");
          Boolean isSDVin = false;
-         String CmuVersion = String.Empty;
-         bool ret = getSDInfo(ref CmuVersion, ref isSDVin);
+         String mapVersion = String.Empty;
+         bool ret = getSDInfo(ref mapVersion, ref isSDVin);
          if (isSDVin == true)
          {
             pVin = 1;
@@ -2148,9 +2148,9 @@ namespace mapUpdate
 
             int splitCnt = int.Parse(nodeSvc.SelectSingleNode("MAP_FILE_SPLIT_COUNT").InnerText);
             common.writeLog(common.ErrorLevel.Level3, "地図分割数:" + splitCnt);
-            common.writeLog(common.ErrorLevel.Level3, "分割ファイルサイズ:" + 104857600);
+            common.writeLog(common.ErrorLevel.Level3, "分割ファイルサイズ:" + common.MAP_COMPRESS_SIZE);
 
-            pCompressMapSize = splitCnt * 104857600L;
+            pCompressMapSize = splitCnt * (long)common.MAP_COMPRESS_SIZE;
             common.writeLog(common.ErrorLevel.Level3, "圧縮地図サイズ:" + pCompressMapSize);
 
             return true;
@@ -2233,9 +2233,9 @@ namespace mapUpdate
       private Int64 GetDirectorySize(DirectoryInfo pDirInfo)
         {
           common.writeLog(common.ErrorLevel.Level3, "フォルダサイズ取得");
-         Int64 srtSize = GetDirectorySize(pDirInfo, 0);
+         Int64 totalSize = GetDirectorySize(pDirInfo, 0);
           common.writeLog(common.ErrorLevel.Level3, "フォルダサイズ取得 END");
-         return srtSize;
+         return totalSize;
         }
 
       /// <summary>
@@ -2253,8 +2253,8 @@ namespace mapUpdate
          try
          { 
          // フォルダ分
-         DirectoryInfo[] d = pDirInfo.GetDirectories();
-         foreach (DirectoryInfo di in d)
+         DirectoryInfo[] subDirs = pDirInfo.GetDirectories();
+         foreach (DirectoryInfo di in subDirs)
          {
             // System(0x4)、Temporary(0x100)属性を持っていたらスキップする
             if((di.Attributes & FileAttributes.System) != FileAttributes.System &&
@@ -2278,8 +2278,8 @@ namespace mapUpdate
          try
          {
             // ファイル分
-            FileInfo[] di = pDirInfo.GetFiles();
-            foreach (FileInfo fi in di)
+            FileInfo[] files = pDirInfo.GetFiles();
+            foreach (FileInfo fi in files)
             {
                if ((fi.Attributes & FileAttributes.System) != FileAttributes.System &&
                   !((fi.Attributes & FileAttributes.Temporary) == FileAttributes.Temporary))
@@ -2650,13 +2650,13 @@ namespace mapUpdate
          pDlg1Controller.Close();
          pDlg1Controller.Dispose();
 
-         frm010MapUpdateController litMapUpdateController = new frm010MapUpdateController(this, nowTime, true);
+         frm010MapUpdateController mapUpdateController = new frm010MapUpdateController(this, nowTime, true);
          common.writeLog(common.ErrorLevel.Level3, "画面010へ遷移");
-         View.Window.SetContentSize(litMapUpdateController.View.Frame.Size);
-         View.Window.ContentMaxSize = litMapUpdateController.View.Frame.Size;
-         View.Window.ContentMinSize = litMapUpdateController.View.Frame.Size;
+         View.Window.SetContentSize(mapUpdateController.View.Frame.Size);
+         View.Window.ContentMaxSize = mapUpdateController.View.Frame.Size;
+         View.Window.ContentMinSize = mapUpdateController.View.Frame.Size;
          firstView = true;
-         View.Window.ContentView = litMapUpdateController.View;
+         View.Window.ContentView = mapUpdateController.View;
 
         }
       /// <summary>
@@ -2732,12 +2732,12 @@ namespace mapUpdate
         parentAppDelegate.MainMenuVisible(false);//ツールバー制御 20190122
         NSMenuItem recordMenu = (NSMenuItem)sender;
         string restoreMsg = messages.getMsg("I012").Replace("%1", recordMenu.Title);
-        dlg2ButtonsController bkupInfo = new dlg2ButtonsController (restoreMsg, Resources.BtnTxtRestore025, Resources.BtnTxtCancel, "025", true);
+        dlg2ButtonsController restoreDlg = new dlg2ButtonsController (restoreMsg, Resources.BtnTxtRestore025, Resources.BtnTxtCancel, "025", true);
         // 対象ボリューム名を退避しておく
         string bkupTarget = recordMenu.Title;
-        var result = NSApplication.SharedApplication.RunModalForWindow (bkupInfo.Window);
-            bkupInfo.Close();
-            bkupInfo.Dispose();
+        var result = NSApplication.SharedApplication.RunModalForWindow (restoreDlg.Window);
+            restoreDlg.Close();
+            restoreDlg.Dispose();
         if (result == dlg2ButtonsController.YES )
         {
             BkupInfos bkups = BkupInfos.getInstance();
@@ -2771,10 +2771,10 @@ namespace mapUpdate
         string bkupTarget = tmpInfo.Path;
 
 
-        dlg2ButtonsController bkupInfo = new dlg2ButtonsController (messages.getMsg("I010").Replace("%1", recordMenu.Title + "(" + bkupTarget +")"), Resources.BtnTxtDelete, Resources.BtnTxtCancel, "023");
-        var result = NSApplication.SharedApplication.RunModalForWindow (bkupInfo.Window);
-        bkupInfo.Close();
-        bkupInfo.Dispose();
+        dlg2ButtonsController deleteDlg = new dlg2ButtonsController (messages.getMsg("I010").Replace("%1", recordMenu.Title + "(" + bkupTarget +")"), Resources.BtnTxtDelete, Resources.BtnTxtCancel, "023");
+        var result = NSApplication.SharedApplication.RunModalForWindow (deleteDlg.Window);
+        deleteDlg.Close();
+        deleteDlg.Dispose();
         if (result == dlg2ButtonsController.NO)
          {
             parentAppDelegate.MainMenuVisible(true);//ツールバー制御 20190122
@@ -2846,8 +2846,8 @@ namespace mapUpdate
             //2.空き容量チェック
             isBkupSkip = true;
             common.UpdateInfo.skipBkup = isBkupSkip;
-            float f1 = 0;
-            if(!ckFreeSpace(this.txtTmpFilePath.StringValue, ref f1, isBkupSkip, false))
+            float downloadFileSize = 0;
+            if(!ckFreeSpace(this.txtTmpFilePath.StringValue, ref downloadFileSize, isBkupSkip, false))
             {
                parentAppDelegate.MainMenuVisible(true);//ツールバー制御 20190122
                btnChkSD.Enabled = true;
@@ -2855,10 +2855,10 @@ namespace mapUpdate
             }
 
             // 3.最終確認
-            dlg2ButtonsController pDlg1Controller2 = new dlg2ButtonsController (messages.getMsg("I013"), Resources.StrBtnStart, Resources.StrBtnCancel, " 026");
-            var result = NSApplication.SharedApplication.RunModalForWindow (pDlg1Controller2.Window);
-            pDlg1Controller2.Close();
-            pDlg1Controller2.Dispose();
+            dlg2ButtonsController pDlg2Controller = new dlg2ButtonsController (messages.getMsg("I013"), Resources.StrBtnStart, Resources.StrBtnCancel, " 026");
+            var result = NSApplication.SharedApplication.RunModalForWindow (pDlg2Controller.Window);
+            pDlg2Controller.Close();
+            pDlg2Controller.Dispose();
 
             if (result != dlg2ButtonsController.YES)
             {
@@ -3112,8 +3112,8 @@ namespace mapUpdate
                    }
 
                    //空き容量チェック
-                   float freeSize = 0;
-                   if (!ckFreeSpace(this.txtTmpFilePath.StringValue, ref freeSize, isBkupSkip, false))
+                   float downloadFileSize = 0;
+                   if (!ckFreeSpace(this.txtTmpFilePath.StringValue, ref downloadFileSize, isBkupSkip, false))
                    {
                        parentAppDelegate.MainMenuVisible(true);//ツールバー制御 20190122
                        return;
@@ -3142,7 +3142,7 @@ namespace mapUpdate
                    parentAppDelegate.MainMenuVisible(true);//ツールバー制御 20190122
                    return;
                }
-               long splitCnt = compressMapSize / 104857600L;
+               long splitCnt = compressMapSize / common.MAP_COMPRESS_SIZE;
                float exCompressFast = splitCnt * (0.1f);
 
                dlg2ButtonsController pDlg2Controller = new dlg2ButtonsController (messages.getMsg("I001").Replace("%1", exCompressFast.ToString("F1")), Resources.StrBtnStart, Resources.StrBtnCancel,"009");
