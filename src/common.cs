@@ -478,9 +478,7 @@ namespace mapUpdate
             byte[] dstByte = md5.ComputeHash(srcByte);
             md5.Clear();
 
-            String s = BitConverter.ToString(dstByte).ToLowerInvariant().Replace("-", "");
-
-            return s;
+            return BitConverter.ToString(dstByte).ToLowerInvariant().Replace("-", "");
         }
 
         /// <summary>
@@ -495,7 +493,7 @@ namespace mapUpdate
             if (pUrl.Contains("/MapManage"))
             {
                 pParam.Add(new KeyValuePair<string, string>("senderType", "0"));
-                int senderType2 = (int)SENDER_TYPE2_7GW_WIN;
+                int senderType2 = SENDER_TYPE2_7GW_WIN;
                 pParam.Add(new KeyValuePair<string, string>("senderType2", senderType2.ToString()));
 
                 if (!string.IsNullOrEmpty(Pid))
@@ -1120,13 +1118,13 @@ namespace mapUpdate
                     AppInfo info = AppInfo.GetInstance();
                     if (Api.GetCid(int.Parse(removables[iCntDrv].deviceName.Substring(4)), ref cidByte))
                     {
-                        byte[] tmp8 = new byte[16];
+                        byte[] cidCopy = new byte[16];
 
-                        for (int i = 0; i < tmp8.Length; i++)
+                        for (int i = 0; i < cidCopy.Length; i++)
                         {
-                            tmp8[i] = cidByte[i];
+                            cidCopy[i] = cidByte[i];
                         }
-                        string cidHex = System.Text.Encoding.ASCII.GetString(tmp8);
+                        string cidHex = System.Text.Encoding.ASCII.GetString(cidCopy);
                         DriveCid.Add(removables[iCntDrv].firstDriver, cidHex);
 
                         //地図SDか判定
