@@ -18,9 +18,9 @@ namespace mapUpdate
         string _pDlgID;
         bool _isBtn2;
 
-        static public nint YES { get { return (nint)1; }  }
-        static public nint NO { get { return (nint)2; } }
-        static public nint RETRY { get { return (nint)3; } }
+        static public nint YES { get { return 1; }  }
+        static public nint NO { get { return 2; } }
+        static public nint RETRY { get { return 3; } }
 
         //ボタン3追加
         string _pBtn3Text;

@@ -98,8 +98,8 @@ namespace mapUpdate
             var font = btnUrl.Font;
             td.SetValueForKey( color, new NSString( "NSColor" ) );
             td.SetValueForKey( font, new NSString( "NSFont" ) );
-            var twitter = new NSAttributedString( "https://download-portal.example/download.html", td );
-            btnUrl.AttributedTitle = twitter;
+            var linkTitle = new NSAttributedString( "https://download-portal.example/download.html", td );
+            btnUrl.AttributedTitle = linkTitle;
 
         }
 

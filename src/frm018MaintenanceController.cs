@@ -70,7 +70,7 @@ namespace mapUpdate
 
 			//処理終了
 			common.writeLog(common.ErrorLevel.Level3, "処理終了" );
-			NSApplication.SharedApplication.StopModalWithCode((int)0x0001);
+			NSApplication.SharedApplication.StopModalWithCode(0x0001);
 		}
 
 		[Action ("btnLabelClick:")]
