@@ -322,8 +322,6 @@ namespace mapUpdate
                 compArgs = new AsyncCompletedEventArgs(ex, false, null);
                 dlCompleted(this, compArgs);
                 
-                if (st != null)
-                    st.Close();
                 closeProc();  //!!!!!!このクローズでファイルロック中のを開放しないとファイル削除できヒン!!!!!!
                 try
                 {
